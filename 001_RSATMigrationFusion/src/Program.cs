@@ -25,6 +25,8 @@ public static class NLogger
 
 public static class CliApplication
 {
+    public static int Main(string[] args) => Run(args);
+
     public static int Run(string[] args)
     {
         try

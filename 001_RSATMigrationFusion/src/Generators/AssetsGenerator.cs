@@ -9,7 +9,6 @@ using RSATMigrationFusion.Objects.BuildingBlocks.FusionBlocks;
 using RSATMigrationFusion.Generators.Handlers.FusionHandlers;
 using RSATMigrationFusion.Generators.Handlers;
 using RSATMigrationFusion.Services;
-using RSATMigrationFusion.Utils;
 
 namespace RSATMigrationFusion.Generators
 {
@@ -358,7 +357,7 @@ namespace RSATMigrationFusion.Generators
         }
 
         /// <summary>
-        /// Chains every green flow property in the order it was added, output of one to input of
+        /// Chains every header flow property in the order it was added, output of one to input of
         /// the next; properties on LoadVariable blocks are left out of the chain. Example: four
         /// properties A, B, C, D give A to B, B to C, C to D. With fewer than two there is nothing
         /// to connect.
@@ -372,7 +371,7 @@ namespace RSATMigrationFusion.Generators
 
             var orderedProperties = assets.FlowProperties
                 .Where(f =>
-                    f.Type == FlowPropertyType.Green &&
+                    f.Type == FlowPropertyType.Header &&
                     !loadVariableBlockIds.Contains(f.ParentBuildingBlockId))
                 .ToArray();
 

@@ -1,4 +1,4 @@
-using NLogger;
+using static RSATMigrationFusion.NLogger;
 using ClosedXML.Excel;
 using RSATMigrationFusion.Objects;
 using System;

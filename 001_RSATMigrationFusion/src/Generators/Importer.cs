@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using NLogger;
+using static RSATMigrationFusion.NLogger;
 using System;
 using System.IO;
 using System.Net;
@@ -113,7 +113,7 @@ namespace RSATMigrationFusion.Generators
             }
             else if (response.StatusCode == HttpStatusCode.Forbidden)
             {
-                throw new Exception("Could not access Leapwork API. Please ensure that API key has Import/Exportand Flow Hierarchy scopes. If using Trial or Enterprise editions, also ensurethat the API key has access to the team specified.");
+                throw new Exception("Could not access Leapwork API. Please ensure that API key has Import/Export and Flow Hierarchy scopes. If using Trial or Enterprise editions, also ensure that the API key has access to the team specified.");
             }
             else if (response.StatusCode == HttpStatusCode.Conflict)
             {

@@ -840,7 +840,8 @@ public static class RsatGenerator
         var occurrenceIndex = 0;
 
         // This scans every Sequence element in the document, with no regard to scope. Elements
-        // whose parent has no Description, or whose text is not numeric, are ignored.
+        // whose parent has no Description, is system generated, or whose text is not numeric, are
+        // ignored, as the recording compilers count only user steps.
         var sequenceNodes = recordingXml.SelectNodes("//*[local-name()='Sequence']");
         if (sequenceNodes == null)
         {
@@ -860,7 +861,8 @@ public static class RsatGenerator
             }
 
             var previousDescriptionNode = node["Description"];
-            if (previousDescriptionNode == null)
+            if (previousDescriptionNode == null ||
+                node.SelectSingleNode("*[local-name()='SystemGenerated']")?.InnerText != "false")
             {
                 continue;
             }

@@ -24,15 +24,15 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
         _rules =
         [
             new NoiseRuleDefinition(
-                id: "OpenFormPart",
-                defaultReason: "Suppressed as recorder noise: form-part focus step from RSAT recording.",
-                defaultConfidence: 0.98,
-                match: static (steps, index) => string.Equals(steps[index].CommandName, "OpenFormPart", StringComparison.OrdinalIgnoreCase)),
+                Id: "OpenFormPart",
+                DefaultReason: "Suppressed as recorder noise: form-part focus step from RSAT recording.",
+                DefaultConfidence: 0.98,
+                Match: static (steps, index) => string.Equals(steps[index].CommandName, "OpenFormPart", StringComparison.OrdinalIgnoreCase)),
             new NoiseRuleDefinition(
-                id: "OpenFormPartAfterGridNavigation",
-                defaultReason: "Suppressed as recorder noise: form-part focus immediately after grid navigation.",
-                defaultConfidence: 0.96,
-                match: static (steps, index) =>
+                Id: "OpenFormPartAfterGridNavigation",
+                DefaultReason: "Suppressed as recorder noise: form-part focus immediately after grid navigation.",
+                DefaultConfidence: 0.96,
+                Match: static (steps, index) =>
                 {
                     if (!string.Equals(steps[index].CommandName, "OpenFormPart", StringComparison.OrdinalIgnoreCase))
                     {
@@ -51,10 +51,10 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
                             || string.Equals(next?.CommandName, "NavigationAction", StringComparison.OrdinalIgnoreCase));
                 }),
             new NoiseRuleDefinition(
-                id: "OpenGridView",
-                defaultReason: "Suppressed as recorder noise: grid-view transition step from RSAT recording.",
-                defaultConfidence: 0.94,
-                match: static (steps, index) =>
+                Id: "OpenGridView",
+                DefaultReason: "Suppressed as recorder noise: grid-view transition step from RSAT recording.",
+                DefaultConfidence: 0.94,
+                Match: static (steps, index) =>
                 {
                     var step = steps[index];
                     if (!string.Equals(step.CommandName, "OpenGridView", StringComparison.OrdinalIgnoreCase))
@@ -76,10 +76,10 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
                         || string.Equals(next?.CommandName, "NavigationAction", StringComparison.OrdinalIgnoreCase);
                 }),
             new NoiseRuleDefinition(
-                id: "OpenGridViewAfterOpenFormPart",
-                defaultReason: "Suppressed as recorder noise: grid-view transition immediately after form-part focus.",
-                defaultConfidence: 0.95,
-                match: static (steps, index) =>
+                Id: "OpenGridViewAfterOpenFormPart",
+                DefaultReason: "Suppressed as recorder noise: grid-view transition immediately after form-part focus.",
+                DefaultConfidence: 0.95,
+                Match: static (steps, index) =>
                 {
                     if (!string.Equals(steps[index].CommandName, "OpenGridView", StringComparison.OrdinalIgnoreCase))
                     {
@@ -90,10 +90,10 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
                     return string.Equals(previous?.CommandName, "OpenFormPart", StringComparison.OrdinalIgnoreCase);
                 }),
             new NoiseRuleDefinition(
-                id: "RepeatedOpenGridView",
-                defaultReason: "Suppressed as recorder noise: repeated grid-view transition with no intervening business action.",
-                defaultConfidence: 0.90,
-                match: static (steps, index) =>
+                Id: "RepeatedOpenGridView",
+                DefaultReason: "Suppressed as recorder noise: repeated grid-view transition with no intervening business action.",
+                DefaultConfidence: 0.90,
+                Match: static (steps, index) =>
                 {
                     if (!string.Equals(steps[index].CommandName, "OpenGridView", StringComparison.OrdinalIgnoreCase))
                     {
@@ -104,10 +104,10 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
                     return string.Equals(previous?.CommandName, "OpenGridView", StringComparison.OrdinalIgnoreCase);
                 }),
             new NoiseRuleDefinition(
-                id: "NavigationActionAfterOpenGridView",
-                defaultReason: "Suppressed as recorder noise: repeated grid navigation immediately after OpenGridView.",
-                defaultConfidence: 0.92,
-                match: static (steps, index) =>
+                Id: "NavigationActionAfterOpenGridView",
+                DefaultReason: "Suppressed as recorder noise: repeated grid navigation immediately after OpenGridView.",
+                DefaultConfidence: 0.92,
+                Match: static (steps, index) =>
                 {
                     var step = steps[index];
                     if (!string.Equals(step.CommandName, "NavigationAction", StringComparison.OrdinalIgnoreCase))
@@ -132,10 +132,10 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
                     return string.Equals(step.ListContext, "Grid", StringComparison.OrdinalIgnoreCase);
                 }),
             new NoiseRuleDefinition(
-                id: "NavigationActionBetweenOpenFormPartAndOpenGridView",
-                defaultReason: "Suppressed as recorder noise: repeated grid navigation inside a form-part to grid-view transition.",
-                defaultConfidence: 0.91,
-                match: static (steps, index) =>
+                Id: "NavigationActionBetweenOpenFormPartAndOpenGridView",
+                DefaultReason: "Suppressed as recorder noise: repeated grid navigation inside a form-part to grid-view transition.",
+                DefaultConfidence: 0.91,
+                Match: static (steps, index) =>
                 {
                     var step = steps[index];
                     if (!string.Equals(step.CommandName, "NavigationAction", StringComparison.OrdinalIgnoreCase))
@@ -155,10 +155,10 @@ internal sealed class RuleBasedNoiseClassifier : INoiseClassifier
                         && string.Equals(next?.CommandName, "OpenGridView", StringComparison.OrdinalIgnoreCase);
                 }),
             new NoiseRuleDefinition(
-                id: "PopupLookupNavigationAction",
-                defaultReason: "Suppressed as recorder noise: popup lookup closes through NavigationAction after row selection.",
-                defaultConfidence: 0.97,
-                match: static (steps, index) =>
+                Id: "PopupLookupNavigationAction",
+                DefaultReason: "Suppressed as recorder noise: popup lookup closes through NavigationAction after row selection.",
+                DefaultConfidence: 0.97,
+                Match: static (steps, index) =>
                 {
                     var step = steps[index];
                     if (!string.Equals(step.CommandName, "NavigationAction", StringComparison.OrdinalIgnoreCase))

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using RSATMigrationFusion.Lib;
 using RSATMigrationFusion.Objects;
 using RSATMigrationFusion.Objects.BuildingBlocks.FusionBlocks;
 using System;

@@ -1,4 +1,3 @@
-using RSATMigrationFusion.Lib;
 using RSATMigrationFusion.Objects;
 using RSATMigrationFusion.Objects.BuildingBlocks.FusionBlocks;
 using Newtonsoft.Json;

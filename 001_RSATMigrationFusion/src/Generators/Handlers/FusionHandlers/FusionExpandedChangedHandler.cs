@@ -62,7 +62,7 @@ internal static class FusionExpandedChangedHandler
         // locator object.
         var locatorJson = JsonConvert.SerializeObject(locator, Formatting.None);
 
-        SetD365PanelStateBlock.Create(flowchartId, expanderTitle, locatorJson, assets, toBeExpanded);
+        SetD365PanelStateBlock.Create(flowchartId, expanderTitle, locatorJson, assets, !toBeExpanded);
 
         // The step value is the inverse of toBeExpanded: "1" writes "false" and anything else
         // writes "true".

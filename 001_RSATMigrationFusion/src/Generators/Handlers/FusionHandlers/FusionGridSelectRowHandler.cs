@@ -529,7 +529,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                 SortOrder = "1",
                 ValueId = valueText,
                 LType = "LText",
-                Value = "PrineRo.Entities.LValues.LTextEntity",
+                Value = "LeapTest.Entities.LValues.LTextEntity",
                 ConnectedTo = string.Empty
             });
 

@@ -17,5 +17,5 @@ public class Assets
     public List<LWebElementEntity> LWebElementEntities { get; set; } = new();
     public List<WebElementInfo> WebElementInfos { get; set; } = new();
     public List<FlowPropertyConnection> FlowPropertyConnections { get; set; } = new();
-    public Dictionary<string, string> RememberedVariables { get; set; } = new();
+    public Dictionary<string, Guid> RememberedVariables { get; set; } = new();
 }

@@ -25,6 +25,7 @@ public class LWebElementEntity
 {
     public Guid Id { get; set; }
     public string Value { get; set; }
+    public Guid WebElementInfoId { get; set; }
 }
 
 /// <summary>

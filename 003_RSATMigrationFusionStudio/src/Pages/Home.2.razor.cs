@@ -236,26 +236,22 @@ public partial class Home
     /// use the same rule.
     /// </summary>
     private static DiagnosticItem? GetFirstUnmigratedDiagnostic(IEnumerable<DiagnosticItem> diagnostics) =>
-        diagnostics.FirstOrDefault(RSATMigrationFusion.Studio.Services.StudioWorkbenchState.IsUnmigratedDiagnostic);
+        diagnostics.FirstOrDefault(RSATMigrationFusion.Studio.Services.MigrationWorkbenchService.IsUnmigratedDiagnostic);
 
     /// <summary>
-    /// A diagnostic counts as risky if it has risk details, or if any read or write dependency is
-    /// risk-related. Returns null when none match.
+    /// A diagnostic counts as risky if it has risk details, or if its block is currently risky.
+    /// Returns null when none match.
     /// </summary>
     private static DiagnosticItem? GetFirstRiskDiagnostic(IEnumerable<DiagnosticItem> diagnostics) =>
         diagnostics.FirstOrDefault(static diagnostic =>
             diagnostic.RiskDetails is not null ||
-            diagnostic.WriteDependencies.Any(static dependency => dependency.IsRiskRelated)
-            || diagnostic.ReadDependencies.Any(static dependency => dependency.IsRiskRelated));
+            diagnostic.IsCurrentlyRisky);
 
     /// <summary>
-    /// Matches either inferred active-row risk or the badge flag alone. A diagnostic with no risk
-    /// details can still match through the badge.
+    /// Matches a diagnostic whose block targets the active grid row.
     /// </summary>
     private static DiagnosticItem? GetFirstActiveRowInferenceDiagnostic(IEnumerable<DiagnosticItem> diagnostics) =>
-        diagnostics.FirstOrDefault(static diagnostic =>
-            diagnostic.RiskDetails?.UsesActiveRowInference == true ||
-            diagnostic.ShowActiveRowInferenceBadge);
+        diagnostics.FirstOrDefault(static diagnostic => diagnostic.IsActiveRowTargeting);
 
     /// <summary>
     /// Every message reuses the same overall reviewable count rather than a per-category count.

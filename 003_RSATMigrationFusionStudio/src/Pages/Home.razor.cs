@@ -2,16 +2,12 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using RSATMigrationFusion.Configuration;
-using RSATMigrationFusion.Models;
-using RSATMigrationFusion.Resources;
 using RSATMigrationFusion.Services;
 using RSATMigrationFusion.Studio.Services;
 using System.Text.Json;
 
 namespace RSATMigrationFusion.Studio.Pages;
 
-[Route("/")]
 public partial class Home : ComponentBase, IDisposable
 {
     /// <summary>

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
-using RSATMigrationFusion.Controllers;
 using RSATMigrationFusion.Objects;
 using RSATMigrationFusion.Services;
 
@@ -29,6 +28,7 @@ public sealed partial class MigrationWorkbenchService
         ReviewLoadVersion = reviewLoadVersion;
 
         ResetRunState();
+        LastActionTitle = "Analyze RSAT Files";
         ValidateCurrentRequest(false);
         // Validation runs before IsBusy is set, so this early return needs its own state
         // notification and leaves the busy flags untouched.

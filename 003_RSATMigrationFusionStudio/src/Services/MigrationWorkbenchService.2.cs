@@ -85,41 +85,34 @@ public sealed partial class MigrationWorkbenchService
         var sourceAssets = source.Assets!;
 
         var selectedFlowcharts = sourceAssets.Flowcharts
-            .Where(flow => selectedFlowNames.Contains(flow.Name))
+            .Where(flow => selectedFlowNames.Contains(flow.Title))
             .Select(CloneAssetItem)
             .ToList();
         var selectedFlowchartIds = selectedFlowcharts.Select(flow => flow.Id).ToHashSet();
         var validSelectedFlowchartIds = selectedFlowcharts.Select(flow => flow.Id).ToHashSet();
 
         var selectedResources = sourceAssets.BuildingBlocks
-            .Where(item => validSelectedFlowchartIds.Contains(item.FlowchartId!.Value))
+            .Where(item => validSelectedFlowchartIds.Contains(item.FlowchartId))
             .Select(CloneAssetItem)
             .ToList();
         var selectedResourceIds = selectedResources.Select(item => item.Id).ToHashSet();
 
         var selectedProperties = sourceAssets.FlowProperties
-            .Where(item => validSelectedFlowchartIds.Contains(item.FlowchartId!.Value))
+            .Where(item => selectedResourceIds.Contains(item.ParentBuildingBlockId))
             .Select(CloneAssetItem)
             .ToList();
 
         var selectedPropertyIds = selectedProperties.Select(item => item.Id).ToHashSet();
 
-        // Collected but not yet used in the returned assets.
+        // Value entities belong to this part when one of its properties points at them.
         var selectedValueIds = selectedProperties
-            .Where(item => item.MutableValueId.HasValue)
-            .Select(item => item.MutableValueId!.Value)
+            .Where(item => item.ValueId.HasValue)
+            .Select(item => item.ValueId!.Value)
             .ToHashSet();
 
-        // Entities are kept only if every reference they carry points into this part, as decided
-        // by IsValidSelectedAssetReference.
+        // Entities are kept only if a property of this part points at them.
         var selectedWebElements = sourceAssets.LWebElementEntities
-            .Where(item => IsValidSelectedAssetReference(
-                item.FlowchartId,
-                item.FlowPropertyId,
-                item.BuildingBlockId,
-                validSelectedFlowchartIds,
-                selectedPropertyIds,
-                selectedResourceIds))
+            .Where(item => selectedValueIds.Contains(item.Id))
             .Select(CloneAssetItem)
             .ToList();
         // Web element infos are matched by the Id of the selected web element entities.
@@ -127,39 +120,21 @@ public sealed partial class MigrationWorkbenchService
 
         return new Assets
         {
-            FlowTreeHierarchy = CreateChunkHierarchy(sourceAssets.FlowTreeHierarchy, selectedFlowchartIds),
+            FlowTreeHierarchy = CreateChunkHierarchy(sourceAssets.FlowTreeHierarchy, selectedFlowcharts.Select(flow => flow.MetadataId).ToHashSet()),
             Flowcharts = selectedFlowcharts,
             Locators = new List<string>(sourceAssets.Locators),
             BuildingBlocks = selectedResources,
             FlowProperties = selectedProperties,
             LTextEntities = sourceAssets.LTextEntities
-                .Where(item => IsValidSelectedAssetReference(
-                    item.FlowchartId,
-                    item.FlowPropertyId,
-                    item.BuildingBlockId,
-                    validSelectedFlowchartIds,
-                    selectedPropertyIds,
-                    selectedResourceIds))
+                .Where(item => selectedValueIds.Contains(item.Id))
                 .Select(CloneAssetItem)
                 .ToList(),
             LBooleanEntities = sourceAssets.LBooleanEntities
-                .Where(item => IsValidSelectedAssetReference(
-                    item.FlowchartId,
-                    item.FlowPropertyId,
-                    item.BuildingBlockId,
-                    validSelectedFlowchartIds,
-                    selectedPropertyIds,
-                    selectedResourceIds))
+                .Where(item => selectedValueIds.Contains(item.Id))
                 .Select(CloneAssetItem)
                 .ToList(),
             LNumberEntities = sourceAssets.LNumberEntities
-                .Where(item => IsValidSelectedAssetReference(
-                    item.FlowchartId,
-                    item.FlowPropertyId,
-                    item.BuildingBlockId,
-                    validSelectedFlowchartIds,
-                    selectedPropertyIds,
-                    selectedResourceIds))
+                .Where(item => selectedValueIds.Contains(item.Id))
                 .Select(CloneAssetItem)
                 .ToList(),
             LWebElementEntities = selectedWebElements,
@@ -168,9 +143,8 @@ public sealed partial class MigrationWorkbenchService
                 .Select(CloneAssetItem)
                 .ToList(),
             FlowPropertyConnections = sourceAssets.FlowPropertyConnections
-                .Where(item => validSelectedFlowchartIds.Contains(item.FlowchartId!.Value)
-                               && (item.BuildingBlockId is null || selectedResourceIds.Contains(item.BuildingBlockId.Value))
-                               && (item.FlowPropertyId is null || selectedPropertyIds.Contains(item.FlowPropertyId.Value)))
+                .Where(item => selectedPropertyIds.Contains(item.OutputFlowPropertyId)
+                               && selectedPropertyIds.Contains(item.InputFlowPropertyId))
                 .Select(CloneAssetItem)
                 .ToList(),
             RememberedVariables = new Dictionary<string, Guid>(sourceAssets.RememberedVariables)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using RSATMigrationFusion.Configuration;
 using RSATMigrationFusion.Objects;
 using RSATMigrationFusion.Services;
 
@@ -55,14 +54,14 @@ public sealed partial class MigrationWorkbenchService
         // cleanup below also drops entities that header properties point at.
         var referencedValueIds = assets.FlowProperties
             .Where(property => deletedPropertyIds.Contains(property.Id))
-            .Select(property => property.ReferencedId)
+            .Select(property => property.ValueId)
             .ToHashSet();
 
         // Header properties are left out here, so the text, boolean and number entities a header
         // references are not removed by the three removals that follow.
         var deletedValueIds = assets.FlowProperties
             .Where(property => deletedBlockIds.Contains(property.ParentBuildingBlockId) && property.Type != FlowPropertyType.Header)
-            .Select(property => property.ReferencedId)
+            .Select(property => property.ValueId)
             .ToHashSet();
 
         // The property id sets above must be built before the properties are removed on the next
@@ -117,11 +116,11 @@ public sealed partial class MigrationWorkbenchService
             headerPropertyIds.Contains(connection.InputFlowPropertyId));
 
         var loadVariableBlockIds = assets.BuildingBlocks
-            .Where(block => block.Type == BuildingBlockType.LoadVariableFromJSON)
+            .Where(block => block.Type == BuildingBlockType.LoadVariable)
             .Select(block => block.Id)
             .ToHashSet();
 
-        // Blocks of type LoadVariableFromJSON never join the header chain. When a block has
+        // Blocks of type LoadVariable never join the header chain. When a block has
         // several header properties, only the first one in list order is used.
         var headerByBlockId = assets.FlowProperties
             .Where(property => property.Type == FlowPropertyType.Header && !loadVariableBlockIds.Contains(property.ParentBuildingBlockId))

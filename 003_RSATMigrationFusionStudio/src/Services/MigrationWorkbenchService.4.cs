@@ -2,12 +2,7 @@ using System.IO;
 using System.Text;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using RSATFusionConversionSuite.Converters;
-using RSATFusionConversionSuite.Services;
 using RSATMigrationFusion;
-using RSATMigrationFusion.Hierarchy;
-using RSATMigrationFusion.Inputs;
-using RSATMigrationFusion.Leapwork;
 using RSATMigrationFusion.Objects;
 using RSATMigrationFusion.Services;
 

@@ -1,17 +1,7 @@
-using RSATMigrationFusion.Components;
-using RSATMigrationFusion.Helpers;
 using RSATMigrationFusion.Objects;
-using RSATMigrationFusion.RecorderFoldingEngine;
-using RSATMigrationFusion.RecorderFoldingEngine.RecorderFoldingLLMCalls;
-using RSATMigrationFusion.Repository;
 using RSATMigrationFusion.Services;
-using RSATMigrationFusion.Studio.Models;
-using RSATMigrationFusion.Studio.Services.Review;
-using RSATMigrationFusion.Studio.Services.Verification;
 using System.Security.Cryptography;
 using System.Web;
-using System.Windows;
-using Microsoft.Web.WebView2.Wpf;
 using Newtonsoft.Json;
 
 
@@ -328,7 +318,7 @@ public sealed partial class MigrationWorkbenchService
 
         // Tokenized properties keep their text on a TokenizedText child; one is created with a
         // fresh value id when none holds a value.
-        if (prop.Type == FlowPropertyType.Tokenized)
+        if (prop.Type == FlowPropertyType.TokenizedText)
         {
             var tokenizedChild = Result.Assets.FlowProperties.FirstOrDefault(p =>
                 p.ParentBuildingBlockId == block.Id &&
@@ -441,7 +431,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        if (prop.Type != FlowPropertyType.Tokenized)
+        if (prop.Type != FlowPropertyType.TokenizedText)
         {
             prop.Key = canonicalKey;
             prop.Type = FlowPropertyType.Text;

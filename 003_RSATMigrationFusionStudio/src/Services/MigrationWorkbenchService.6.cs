@@ -425,7 +425,7 @@ public sealed partial class MigrationWorkbenchService
             .Any(HasPendingChanges) == true;
         // Any reorder makes an earlier export out of date.
         HasExportedCurrentPackage = false;
-        CurrentWorkflowStage = HasPendingEditsToExport ? ReviewWorkflowStage.EditsMade : ReviewWorkflowStage.ReadyToExport;
+        CurrentWorkflowStage = HasPendingEditsToExport ? ReviewWorkflowStage.Apply : ReviewWorkflowStage.Deliver;
         UserGuidanceMessage = $"'{movedBlock.Title}' was moved {(direction < 0 ? "up" : "down")} in the flow review order.";
         ShowUserGuidance = true;
         // The block is scrolled to by its DOM id, because its position in the rendered list has
@@ -523,7 +523,7 @@ public sealed partial class MigrationWorkbenchService
             .SelectMany(flow => flow.Blocks)
             .Any(HasPendingChanges) == true;
         HasExportedCurrentPackage = false;
-        CurrentWorkflowStage = HasPendingEditsToExport ? ReviewWorkflowStage.EditsMade : ReviewWorkflowStage.ReadyToExport;
+        CurrentWorkflowStage = HasPendingEditsToExport ? ReviewWorkflowStage.Apply : ReviewWorkflowStage.Deliver;
         UserGuidanceMessage = insertAfter
             ? $"'{movedBlock.Title}' was moved after '{targetBlock.Title}'."
             : $"'{movedBlock.Title}' was moved before '{targetBlock.Title}'.";

@@ -342,7 +342,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        if (message.StartsWith("Generating Leapwork assets.", StringComparison.OrdinalIgnoreCase))
+        if (message.StartsWith("Generating Calvanix assets.", StringComparison.OrdinalIgnoreCase))
         {
             StatusMessage = "Generating Leapwork assets";
             UserGuidanceMessage = "Studio is converting parsed RSAT steps into Leapwork blocks, locators, and recorder data.";
@@ -350,7 +350,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        if (message.StartsWith("Generated Leapwork assets in ", StringComparison.OrdinalIgnoreCase))
+        if (message.StartsWith("Generated Calvanix assets in ", StringComparison.OrdinalIgnoreCase))
         {
             StatusMessage = "Leapwork assets ready";
             UserGuidanceMessage = message;

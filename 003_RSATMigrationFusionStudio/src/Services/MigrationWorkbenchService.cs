@@ -1,13 +1,7 @@
 using System.IO.Compression;
-using Leapwork.Core.Model;
 using Microsoft.Extensions.Logging;
-using OfficeOpenXml;
-using RSATMigrationFusion.Exceptions;
-using RSATMigrationFusion.Models;
 using RSATMigrationFusion.Generators;
-using RSATMigrationFusion.Models.RSAT;
 using RSATMigrationFusion.Services;
-using RSATMigrationFusion.Models.D365;
 using System.Collections.Generic;
 using System;
 using System.Collections;
@@ -33,7 +27,7 @@ public sealed partial class MigrationWorkbenchService
 
         // Falls back to the first non-Start block, then to any block, so the view still moves to
         // the flow when no matching step is found. The selection is null only for an empty flow.
-        var block = FindDependencyBlock(flow, dependency, isProducerSide: true)
+        var block = FindDependencyBlock(flow, dependency, preferProducer: true)
                  ?? flow.Blocks.FirstOrDefault(b => !string.Equals(b.Type, "Start", StringComparison.OrdinalIgnoreCase))
                  ?? flow.Blocks.FirstOrDefault();
 
@@ -59,7 +53,7 @@ public sealed partial class MigrationWorkbenchService
 
         SelectedFlow = flow;
 
-        var block = FindDependencyBlock(flow, dependency, isProducerSide: false)
+        var block = FindDependencyBlock(flow, dependency, preferProducer: false)
                  ?? flow.Blocks.FirstOrDefault(b => !string.Equals(b.Type, "Start", StringComparison.OrdinalIgnoreCase))
                  ?? flow.Blocks.FirstOrDefault();
 
@@ -90,7 +84,7 @@ public sealed partial class MigrationWorkbenchService
         // applied, and the login propagation prompt is skipped.
         if (SelectedBlock is not null && SelectedBlock.IsDeleted && HasPendingSelectedBlockChanges())
         {
-            await ApplyPendingEditsAsync(false, selectedBlockOnly: true);
+            await ApplyBlockChangesAsync(applyLoginCredentialsToAll: false, selectedBlockOnly: true);
             return;
         }
 
@@ -104,7 +98,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        await ApplyPendingEditsAsync(false);
+        await ApplyBlockChangesAsync(applyLoginCredentialsToAll: false);
     }
 
     public async Task ApplyAllPendingDeletions()
@@ -114,7 +108,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        await ApplyPendingEditsAsync(false, deletionsOnly: true);
+        await ApplyBlockChangesAsync(applyLoginCredentialsToAll: false, deletionsOnly: true);
     }
 
     public async Task ConfirmApplyLoginEditsToAll()
@@ -127,14 +121,14 @@ public sealed partial class MigrationWorkbenchService
         // Propagation must run before the apply, so that the copied login settings are included in
         // the same pass.
         PropagateSelectedLoginSettingsToAll();
-        await ApplyPendingEditsAsync(true);
+        await ApplyBlockChangesAsync(applyLoginCredentialsToAll: true);
         ShowLoginPropagationPrompt = false;
         NotifyStateChanged();
     }
 
     public async Task ApplyLoginEditsToSelectedFlowOnly()
     {
-        await ApplyPendingEditsAsync(false);
+        await ApplyBlockChangesAsync(applyLoginCredentialsToAll: false);
         ShowLoginPropagationPrompt = false;
         NotifyStateChanged();
     }
@@ -159,7 +153,7 @@ public sealed partial class MigrationWorkbenchService
     public void ValidateCurrentRequest(bool includeImportSettings = false)
     {
         ValidationMessages.Clear();
-        ClearPreflightState(keepParsedRequest: false);
+        ClearPreflightState(updateStatus: false);
         // The path is normalized before the checks below, so the extension and directory tests see
         // the same path that will be saved.
         Request.ZipFilePath = NormalizeZipFilePath(Request.ZipFilePath);
@@ -221,7 +215,7 @@ public sealed partial class MigrationWorkbenchService
 
     public void InvalidatePreflightState()
     {
-        ClearPreflightState(keepParsedRequest: true);
+        ClearPreflightState(updateStatus: true);
         NotifyStateChanged();
     }
 

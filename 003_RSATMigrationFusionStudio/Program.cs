@@ -3,6 +3,9 @@ using RSATMigrationFusion.Studio;
 using RSATMigrationFusion.Studio.Services;
 
 var builder = WebApplication.CreateBuilder(args);
+// Serves the framework script and the stylesheet from the build in every environment, not only in
+// Development.
+builder.WebHost.UseStaticWebAssets();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddStudioServices(builder.Configuration);
 

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using RSATMigrationFusion.Services;
 using RSATMigrationFusion.Studio;
 using RSATMigrationFusion.Studio.Services;
@@ -25,6 +26,7 @@ namespace RSATMigrationFusion.Studio
         /// </summary>
         public static IServiceCollection AddStudioServices(this IServiceCollection services, IConfiguration configuration)
         {
+            services.TryAddSingleton(configuration);
             services.AddSingleton<MigrationService>();
             services.AddScoped<MigrationWorkbenchService>();
             services.AddSingleton(configuration.GetSection("StudioFeatures").Get<StudioFeatureOptions>() ?? new StudioFeatureOptions());

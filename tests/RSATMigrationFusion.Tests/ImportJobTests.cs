@@ -104,17 +104,8 @@ public class ImportJobTests : IClassFixture<ImportJobTests.StandIn>, IDisposable
         logs.Single(l => l.Contains("import request: POST")).Split('/').Last();
 
     /// <summary>The shared sample (data/rsat-input), copied to the output or found in the source tree.</summary>
-    private static string SampleInput { get; } = FindUp(Path.Combine("data", "rsat-input"));
+    private static string SampleInput { get; } = TestData.Input;
 
-    private static string FindUp(string relative)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-        {
-            var candidate = Path.Combine(dir.FullName, relative);
-            if (Directory.Exists(candidate)) return candidate;
-        }
-        throw new DirectoryNotFoundException($"'{relative}' not found above {AppContext.BaseDirectory}.");
-    }
 
     private static int FreePort()
     {

@@ -18,7 +18,7 @@ namespace RSATMigrationFusion.Tests;
 [Collection("Serial")]
 public class MigrationJobTests : IDisposable
 {
-    private static readonly string Input = FindUp(Path.Combine("data", "rsat-input"));
+    private static readonly string Input = TestData.Input;
     private static readonly string NoiseRulesPath = Path.Combine(AppContext.BaseDirectory, "NoiseRules.json");
     private readonly string _work = Directory.CreateTempSubdirectory("MigrationJobTests-").FullName;
 
@@ -222,13 +222,4 @@ public class MigrationJobTests : IDisposable
             .ToList();
     }
 
-    private static string FindUp(string relative)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-        {
-            var candidate = Path.Combine(dir.FullName, relative);
-            if (Directory.Exists(candidate)) return candidate;
-        }
-        throw new DirectoryNotFoundException($"'{relative}' not found above {AppContext.BaseDirectory}.");
-    }
 }

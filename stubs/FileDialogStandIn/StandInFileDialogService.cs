@@ -13,7 +13,11 @@ public sealed class StandInFileDialogService(string? dialogFolder) : IFileDialog
 
     public string? SaveTextFile(string defaultFileName, string filter) => SaveFile(defaultFileName, filter);
 
-    public string? SaveFile(string defaultFileName, string filter) => Folder is null ? null : Path.Combine(Folder, defaultFileName);
+    /// <summary>
+    /// A real save dialog only answers a folder that exists, so the folder is created here.
+    /// </summary>
+    public string? SaveFile(string defaultFileName, string filter)
+        => Folder is null ? null : Path.Combine(Directory.CreateDirectory(Folder).FullName, defaultFileName);
 
     /// <summary>
     /// The filter is written as "Name (*.ext)|*.ext"; the pattern after the bar selects the files.

@@ -13,6 +13,7 @@ namespace RSATMigrationFusion.Tests;
 /// started as a process on a free loopback port, plus a tiny in-test listener for the statuses
 /// the stand-in never answers (403, 500).
 /// </summary>
+[Collection("Serial")]
 public class ImportJobTests : IClassFixture<ImportJobTests.StandIn>, IDisposable
 {
     private const string Key = "test-key";

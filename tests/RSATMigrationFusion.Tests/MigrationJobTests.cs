@@ -39,8 +39,8 @@ public class MigrationJobTests : IDisposable
         using var workbook = OpenWorkbook(archive.Entries.Single(e => e.FullName.EndsWith(".xlsx")));
 
         Assert.Equal(new[] { "CreateCustomer_101", "CheckCustomer_102", "FilterOrders_103" },
-            Rows(workbook, "FlowTreeHierarchyItem0").Select(r => r[2]));
-        var blocks = Rows(workbook, "BuildingBlockInfo6");
+            TestData.Rows(workbook, "FlowTreeHierarchyItem0").Select(r => r[2]));
+        var blocks = TestData.Rows(workbook, "BuildingBlockInfo6");
         var blocksByFlow = blocks.GroupBy(r => r[6]).Select(g => g.Select(r => r[0]).ToList()).ToList();
         Assert.Equal(new[] { 9, 5, 14 }, blocksByFlow.Select(b => b.Count));
         Assert.Equal(new[]
@@ -50,16 +50,16 @@ public class MigrationJobTests : IDisposable
             "Select Row Lines", "Set Quantity", "Set Quantity", "Pass"
         }, blocksByFlow[2]);
 
-        var properties = Rows(workbook, "FlowPropertyInfo7");
+        var properties = TestData.Rows(workbook, "FlowPropertyInfo7");
         var blockIds = blocks.Select(r => r[8]).ToHashSet();
         Assert.All(properties, p => Assert.Contains(p[0], blockIds));
         var headerIds = properties.Where(p => p[3] == "Header").Select(p => p[12]).ToHashSet();
         Assert.Equal(blocks.Count, headerIds.Count);
-        var connections = Rows(workbook, "ConnectedPropertyInfo8");
+        var connections = TestData.Rows(workbook, "ConnectedPropertyInfo8");
         Assert.Equal(blocks.Count - 3, connections.Count);
         Assert.All(connections, c => Assert.True(headerIds.Contains(c[0]) && headerIds.Contains(c[1])));
 
-        var texts = Rows(workbook, "LTextEntity29").Select(r => r[0]).ToList();
+        var texts = TestData.Rows(workbook, "LTextEntity29").Select(r => r[0]).ToList();
         Assert.Contains("C-0001", texts);
         Assert.Contains("US-001", texts);
         Assert.Contains("7", texts);
@@ -213,13 +213,4 @@ public class MigrationJobTests : IDisposable
     }
 
     /// <summary>The data rows (below the header) of a sheet, each cell as text.</summary>
-    private static List<string[]> Rows(XLWorkbook workbook, string sheet)
-    {
-        var worksheet = workbook.Worksheet(sheet);
-        var width = worksheet.Row(1).LastCellUsed().Address.ColumnNumber;
-        return worksheet.RowsUsed().Skip(1)
-            .Select(row => Enumerable.Range(1, width).Select(c => row.Cell(c).GetString()).ToArray())
-            .ToList();
-    }
-
 }

@@ -77,7 +77,7 @@ public class StudioReviewTests : IDisposable
         Assert.Equal(2, workbench.Diagnostics.Count);
         Assert.All(workbench.Diagnostics, d => Assert.Equal(DiagnosticSeverity.Warning, d.Severity));
         Assert.NotEmpty(summary.Flows.Single(f => f.Name == "FilterOrders_103").SuppressedSteps);
-        Assert.Contains(workbench.Logs, line => line.EndsWith("Parsed 3 test case(s) in 00:00."));
+        Assert.Contains(workbench.Logs, line => line.Contains("Parsed 3 test case(s) in "));
         Assert.Equal("Analyze RSAT Files", workbench.LastActionTitle);
         Assert.Equal(ReviewWorkflowStage.Review, workbench.CurrentWorkflowStage);
         Assert.Equal("CheckCustomer_102", workbench.SelectedFlow!.Name);

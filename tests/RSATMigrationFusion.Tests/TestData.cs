@@ -1,3 +1,5 @@
+using ClosedXML.Excel;
+
 namespace RSATMigrationFusion.Tests;
 
 /// <summary>
@@ -6,6 +8,18 @@ namespace RSATMigrationFusion.Tests;
 internal static class TestData
 {
     public static string Input { get; } = FindUp(Path.Combine("data", "rsat-input"));
+
+    /// <summary>
+    /// A sheet's rows below its header, each as the text of its cells up to the header's width.
+    /// </summary>
+    public static List<string[]> Rows(XLWorkbook workbook, string sheet)
+    {
+        var worksheet = workbook.Worksheet(sheet);
+        var width = worksheet.Row(1).LastCellUsed().Address.ColumnNumber;
+        return worksheet.RowsUsed().Skip(1)
+            .Select(row => Enumerable.Range(1, width).Select(c => row.Cell(c).GetString()).ToArray())
+            .ToList();
+    }
 
     private static string FindUp(string relative)
     {

@@ -156,7 +156,13 @@ public sealed partial class MigrationWorkbenchService
 
     public void SelectBlock(BlockReviewItem block)
     {
-        SelectedFlow = Result?.Summary.Flows.FirstOrDefault(flow => flow.Blocks.Contains(block)) ?? SelectedFlow;
+        var flow = Result?.Summary.Flows.FirstOrDefault(candidate => candidate.Blocks.Contains(block)) ?? SelectedFlow;
+        if (flow != SelectedFlow)
+        {
+            SelectedFlow = flow;
+            SelectedSuppressedStep = flow?.SuppressedSteps.FirstOrDefault();
+        }
+
         SelectedBlock = block;
         NotifyStateChanged();
     }
@@ -197,6 +203,7 @@ public sealed partial class MigrationWorkbenchService
         }
 
         SelectedFlow = flow;
+        SelectedSuppressedStep = flow.SuppressedSteps.FirstOrDefault();
         SelectedBlock = flow.Blocks.FirstOrDefault(block => string.Equals(block.Title, issue.BlockTitle, StringComparison.Ordinal))
                         ?? GetDefaultSelectedBlock(flow);
         _pendingScrollBlockDomId = SelectedBlock?.DomId;

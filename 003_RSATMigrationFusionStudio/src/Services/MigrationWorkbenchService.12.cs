@@ -81,7 +81,7 @@ public sealed partial class MigrationWorkbenchService
 
     public void RestoreSelectedBlock()
     {
-        if (SelectedBlock is not null)
+        if (SelectedBlock is { IsDeleted: true })
         {
             SetDeleted(SelectedBlock, false, "Restore block");
         }
@@ -103,7 +103,9 @@ public sealed partial class MigrationWorkbenchService
     }
 
     /// <summary>
-    /// The newest history entry is the current state, so undo steps back to the one before it.
+    /// The newest history entry is the current state, so undo steps back to the one before it and
+    /// then shows the block whose change was undone (that entry's selection), not the selection
+    /// stored with the earlier state, which can be another flow.
     /// </summary>
     public void UndoReviewChange()
     {
@@ -116,6 +118,14 @@ public sealed partial class MigrationWorkbenchService
         _undoHistory.RemoveAt(_undoHistory.Count - 1);
         _redoHistory.Add(current);
         ApplyReviewHistoryState(_undoHistory[^1]);
+        if (FindFlow(current.SelectedFlowName) is { } flow &&
+            flow.Blocks.FirstOrDefault(block => block.BuildingBlockId == current.SelectedBlockId) is { } undoneBlock)
+        {
+            SelectFlow(flow);
+            SelectBlock(undoneBlock);
+            _pendingScrollBlockDomId = undoneBlock.DomId;
+        }
+
         AppendLog($"Undid: {current.ActionLabel}");
     }
 

@@ -13,7 +13,7 @@ public sealed partial class MigrationWorkbenchService
 
     public async Task SaveReviewSessionAsync()
     {
-        if (Result is null)
+        if (Result is null || IsBusy)
         {
             return;
         }
@@ -24,9 +24,12 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        await File.WriteAllTextAsync(path, JsonConvert.SerializeObject(BuildReviewSessionDocument(), Formatting.Indented), Encoding.UTF8);
-        StatusMessage = "Review session saved";
-        AppendLog($"Review session saved to '{path}'.");
+        await RunBusyAsync(() => { }, "Review session not saved", async () =>
+        {
+            await File.WriteAllTextAsync(path, JsonConvert.SerializeObject(BuildReviewSessionDocument(), Formatting.Indented), Encoding.UTF8);
+            StatusMessage = "Review session saved";
+            AppendLog($"Review session saved to '{path}'.");
+        });
     }
 
     /// <summary>
@@ -45,9 +48,23 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        var session = JsonConvert.DeserializeObject<ReviewSessionDocument>(await File.ReadAllTextAsync(path, Encoding.UTF8));
-        if (session is null)
+        // A file that cannot be read, is not JSON or names no input folder is refused here, before
+        // the current review is touched.
+        ReviewSessionDocument? session = null;
+        try
         {
+            session = JsonConvert.DeserializeObject<ReviewSessionDocument>(await File.ReadAllTextAsync(path, Encoding.UTF8));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            ExceptionDetails = ex.ToString();
+        }
+
+        if (session is null || string.IsNullOrWhiteSpace(session.InputFolder))
+        {
+            ErrorMessage = $"'{path}' could not be opened as a review session.";
+            StatusMessage = "Review session failed";
+            AppendLog($"ERROR: {ErrorMessage}");
             return;
         }
 
@@ -138,10 +155,18 @@ public sealed partial class MigrationWorkbenchService
 
     public async Task SavePreferencesAsync()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_preferencesPath))!);
-        await File.WriteAllTextAsync(_preferencesPath, JsonConvert.SerializeObject(BuildPreferenceDocument(), Formatting.Indented), Encoding.UTF8);
-        StatusMessage = "Preferences saved";
-        AppendLog($"Preferences saved to '{_preferencesPath}'.");
+        if (IsBusy)
+        {
+            return;
+        }
+
+        await RunBusyAsync(() => { }, "Preferences not saved", async () =>
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_preferencesPath))!);
+            await File.WriteAllTextAsync(_preferencesPath, JsonConvert.SerializeObject(BuildPreferenceDocument(), Formatting.Indented), Encoding.UTF8);
+            StatusMessage = "Preferences saved";
+            AppendLog($"Preferences saved to '{_preferencesPath}'.");
+        });
     }
 
     /// <summary>
@@ -150,6 +175,11 @@ public sealed partial class MigrationWorkbenchService
     /// </summary>
     public void ApplyStoredPreferencesToReview()
     {
+        if (IsBusy)
+        {
+            return;
+        }
+
         var preferences = ReadStoredPreferences();
         if (preferences is null)
         {
@@ -167,10 +197,12 @@ public sealed partial class MigrationWorkbenchService
             if (string.IsNullOrWhiteSpace(loginBlock.UsernameValue)) loginBlock.UsernameValue = preferences.PreferredLoginUsername;
         }
 
+        // The setup and the login blocks changed, so earlier checks no longer describe them.
+        ValidateCurrentRequest(false);
         HasAppliedPreferencesBadge = true;
         CaptureReviewHistoryState("Apply preferences");
         StatusMessage = "Preferences applied";
-        NotifyStateChanged();
+        AppendLog($"Preferences from '{_preferencesPath}' applied; blank login URL, browser and username filled where blank in {GetAllLoginBlocks().Count} login block(s).");
     }
 
     /// <summary>
@@ -178,6 +210,8 @@ public sealed partial class MigrationWorkbenchService
     /// </summary>
     private bool PassesPreflight(bool includeImportSettings)
     {
+        ErrorMessage = string.Empty;
+        ExceptionDetails = string.Empty;
         ValidateCurrentRequest(includeImportSettings);
         if (ValidationMessages.Count == 0)
         {
@@ -204,7 +238,7 @@ public sealed partial class MigrationWorkbenchService
         await RunBusyAsync(() => IsExportingPackage = true, "Export failed", async () =>
         {
             var results = await BuildFreshExportResultsAsync();
-            var existing = results.Select(result => result.ZipFilePath).Where(File.Exists).ToList();
+            var existing = FindExistingExportZips(results);
             if (existing.Count > 0)
             {
                 _pendingOverwriteExportResults.Clear();
@@ -217,18 +251,46 @@ public sealed partial class MigrationWorkbenchService
                 return;
             }
 
-            await WriteExportResultsAsync(results);
+            await ExportResultsAsync(results);
         });
     }
 
+    /// <summary>
+    /// The confirmed files are removed first, so parts of an earlier split that this export does
+    /// not write again do not stay beside the new package.
+    /// </summary>
     public async Task ConfirmOverwriteZipExportAsync()
     {
         var results = _pendingOverwriteExportResults.ToList();
+        var existing = PendingZipOverwritePaths.ToList();
         DismissZipOverwritePrompt();
         if (results.Count > 0)
         {
-            await RunBusyAsync(() => IsExportingPackage = true, "Export failed", () => WriteExportResultsAsync(results));
+            await RunBusyAsync(() => IsExportingPackage = true, "Export failed", () =>
+            {
+                existing.ForEach(TryDeleteFile);
+                return ExportResultsAsync(results);
+            });
         }
+    }
+
+    /// <summary>
+    /// The zips an export would replace: each package's zip and the parts an earlier size split
+    /// left beside it (name-part-N.zip), since a split export keeps only its parts.
+    /// </summary>
+    private static List<string> FindExistingExportZips(IEnumerable<MigrationRunResult> results)
+    {
+        return results
+            .SelectMany(result =>
+            {
+                var directory = Path.GetDirectoryName(Path.GetFullPath(result.ZipFilePath))!;
+                var partPattern = $"{Path.GetFileNameWithoutExtension(result.ZipFilePath)}-part-*{Path.GetExtension(result.ZipFilePath)}";
+                var parts = Directory.Exists(directory) ? Directory.GetFiles(directory, partPattern).Order() : Enumerable.Empty<string>();
+                return parts.Prepend(Path.GetFullPath(result.ZipFilePath));
+            })
+            .Where(File.Exists)
+            .Distinct()
+            .ToList();
     }
 
     public void DismissZipOverwritePrompt()
@@ -237,6 +299,11 @@ public sealed partial class MigrationWorkbenchService
         _pendingOverwriteExportResults.Clear();
         PendingZipOverwritePaths.Clear();
         PendingZipOverwritePath = string.Empty;
+        if (string.Equals(StatusMessage, "Waiting for overwrite confirmation", StringComparison.Ordinal))
+        {
+            StatusMessage = GetReviewHistoryStatusMessage();
+        }
+
         NotifyStateChanged();
     }
 
@@ -248,13 +315,22 @@ public sealed partial class MigrationWorkbenchService
             written.AddRange(await ExportPackageWithSizeSplittingAsync(results[index], index + 1, results.Count, _maxZipChunkSizeBytes));
         }
 
+        return written;
+    }
+
+    /// <summary>
+    /// Writes the reviewed package to the output zip; only this, not a send's own zip, counts as
+    /// the exported package.
+    /// </summary>
+    private async Task ExportResultsAsync(IReadOnlyList<MigrationRunResult> results)
+    {
+        var written = await WriteExportResultsAsync(results);
         HasExportedCurrentPackage = true;
         HasPendingEditsToExport = false;
         CurrentWorkflowStage = ReviewWorkflowStage.Deliver;
         StatusMessage = "Package exported";
         UserGuidanceMessage = $"Exported {string.Join(", ", written.Select(result => result.ZipFilePath))}.";
         AppendLog(UserGuidanceMessage);
-        return written;
     }
 
     /// <summary>
@@ -262,7 +338,7 @@ public sealed partial class MigrationWorkbenchService
     /// </summary>
     public async Task ImportPackageAsync()
     {
-        if (Result is null || IsBusy || !PassesPreflight(true))
+        if (Result is null || IsBusy || !ImportToControllerEnabled || !PassesPreflight(true))
         {
             return;
         }
@@ -271,24 +347,30 @@ public sealed partial class MigrationWorkbenchService
         {
             var importRequest = BuildRunRequest(true);
             var parts = await WriteExportResultsAsync(await BuildFreshExportResultsAsync(assignUniqueSendArtifacts: true));
-            foreach (var part in parts)
+            for (var index = 0; index < parts.Count; index++)
             {
+                var part = parts[index];
                 part.Request.ControllerUrl = importRequest.ControllerUrl;
                 part.Request.ApiKey = importRequest.ApiKey;
                 part.Request.TeamId = importRequest.TeamId;
                 part.Request.TargetFolder = importRequest.TargetFolder;
                 part.Request.ControllerTimeoutSeconds = importRequest.ControllerTimeoutSeconds;
+                StatusMessage = parts.Count == 1 ? "Sending package" : $"Sending package {index + 1} of {parts.Count}";
+                UserGuidanceMessage = $"Studio is sending '{Path.GetFileName(part.ZipFilePath)}' to '{importRequest.ControllerUrl}'.";
+                NotifyStateChanged();
                 await Task.Run(() => _migrationService.ImportPackage(part, AppendLog));
             }
 
+            CurrentWorkflowStage = ReviewWorkflowStage.Deliver;
             StatusMessage = "Package sent";
             UserGuidanceMessage = $"The package was imported into '{importRequest.TargetFolder}'.";
+            AppendLog(UserGuidanceMessage);
         }, GetSendFailureGuidance);
     }
 
     public async Task ExportSummaryAsync()
     {
-        if (Result is null)
+        if (Result is null || IsBusy)
         {
             return;
         }
@@ -299,13 +381,19 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        await File.WriteAllTextAsync(path, BuildSummaryText(Result, Diagnostics), Encoding.UTF8);
-        StatusMessage = "Summary exported";
-        AppendLog($"Review summary written to '{path}'.");
+        var result = Result;
+        var targetFolder = ImportToControllerEnabled ? Request.TargetFolder : string.Empty;
+        await RunBusyAsync(() => { }, "Summary not exported", async () =>
+        {
+            await File.WriteAllTextAsync(path, BuildSummaryText(result, targetFolder, Diagnostics), Encoding.UTF8);
+            StatusMessage = "Summary exported";
+            AppendLog($"Review summary written to '{path}'.");
+        });
     }
 
     /// <summary>
-    /// Runs one export or send with the busy flags set; a failure becomes the error message.
+    /// Runs one export, send or file save with the busy flags set; a failure becomes the error
+    /// message.
     /// </summary>
     private async Task RunBusyAsync(Action setActivity, string failureStatus, Func<Task> action, Func<string?, string>? describeFailure = null)
     {
@@ -324,6 +412,9 @@ public sealed partial class MigrationWorkbenchService
             ErrorMessage = describeFailure?.Invoke(ex.Message) ?? ex.Message;
             ExceptionDetails = ex.ToString();
             StatusMessage = failureStatus;
+            // The progress guidance ("Studio is sending ...") no longer holds; the error says what
+            // to do.
+            ShowUserGuidance = false;
             AppendLog($"ERROR: {ex.GetType().Name}: {ex.Message}");
         }
         finally

@@ -127,31 +127,27 @@ public sealed partial class MigrationWorkbenchService
             .GroupBy(property => property.ParentBuildingBlockId)
             .ToDictionary(group => group.Key, group => group.First());
 
-        // Headers from all flows are joined into one list, so the last visible header of one flow
-        // is linked to the first visible header of the next.
-        var visibleHeaders = (result.Summary?.Flows ?? new List<FlowReviewItem>())
-            .SelectMany(flow => flow.Blocks
+        // Each flow is chained on its own, as AssetsGenerator does per test case, so the last
+        // visible header of one flow is never linked to the first header of the next. A flow with
+        // zero or one visible header gets no chain; its old header links are already removed.
+        foreach (var flow in result.Summary?.Flows ?? new List<FlowReviewItem>())
+        {
+            var visibleHeaders = flow.Blocks
                 .Where(block => !block.IsDeleted)
                 .OrderBy(block => block.DisplayOrder)
                 .Select(block => headerByBlockId.TryGetValue(block.BuildingBlockId, out var header) ? header : null)
                 .Where(header => header is not null)
-                .Cast<FlowProperty>())
-            .ToList();
+                .Cast<FlowProperty>()
+                .ToList();
 
-        // With zero or one visible header, no chain is built. The old header links have already
-        // been removed, so none remain.
-        if (visibleHeaders.Count < 2)
-        {
-            return;
-        }
-
-        for (var index = 0; index < visibleHeaders.Count - 1; index++)
-        {
-            assets.FlowPropertyConnections.Add(new FlowPropertyConnection
+            for (var index = 0; index < visibleHeaders.Count - 1; index++)
             {
-                OutputFlowPropertyId = visibleHeaders[index].Id,
-                InputFlowPropertyId = visibleHeaders[index + 1].Id
-            });
+                assets.FlowPropertyConnections.Add(new FlowPropertyConnection
+                {
+                    OutputFlowPropertyId = visibleHeaders[index].Id,
+                    InputFlowPropertyId = visibleHeaders[index + 1].Id
+                });
+            }
         }
     }
 

@@ -234,8 +234,9 @@ public sealed partial class MigrationWorkbenchService
                 }
                 else if (rowIndexChanged && string.Equals(reviewBlock.RowSelectionMode, "index", StringComparison.OrdinalIgnoreCase))
                 {
-                    // Reached only when the grid locator is enabled or was already present in the
-                    // stored JSON; locator.Grid is not created on this path.
+                    // A select-row block without a grid (none stored, or the grid unticked in this
+                    // same edit and dropped above) reaches this path too, so one is created.
+                    locator.Grid ??= new GridLocator();
                     locator.Grid.Strategy = "index";
                     locator.Grid.IsMarkActiveRow = false;
                     if (int.TryParse(reviewBlock.RowIndexValue, out var parsedRowIndex))

@@ -281,9 +281,9 @@ public sealed partial class MigrationWorkbenchService
 
     /// <summary>
     /// The diagnostics sequence is enumerated once and the section is left out entirely when it is
-    /// empty.
+    /// empty. The target folder is passed in because the review run never carries one.
     /// </summary>
-    private static string BuildSummaryText(MigrationRunResult result, IEnumerable<DiagnosticItem> diagnostics)
+    private static string BuildSummaryText(MigrationRunResult result, string targetFolder, IEnumerable<DiagnosticItem> diagnostics)
     {
         var builder = new StringBuilder();
         builder.AppendLine("RSATMigrationFusion Summary");
@@ -291,7 +291,7 @@ public sealed partial class MigrationWorkbenchService
         builder.AppendLine($"Input Folder: {result.Request.InputFolder}");
         builder.AppendLine($"Zip File: {result.ZipFilePath}");
         builder.AppendLine($"Temp Folder: {result.TempFolder}");
-        builder.AppendLine($"Target Folder: {result.Request.TargetFolder}");
+        builder.AppendLine($"Target Folder: {targetFolder}");
         builder.AppendLine();
         builder.AppendLine($"Test Cases: {result.Summary.TotalTestCases}");
         builder.AppendLine($"Total Blocks: {result.Summary.TotalBlocks}");

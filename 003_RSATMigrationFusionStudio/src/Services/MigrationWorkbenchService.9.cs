@@ -124,6 +124,8 @@ public sealed partial class MigrationWorkbenchService
             HasPendingEditsToExport = true;
             HasExportedCurrentPackage = false;
             CurrentWorkflowStage = ReviewWorkflowStage.Apply;
+            // Replaces the "Applying ..." status set above, which would otherwise stay after the run.
+            StatusMessage = "Review updated";
             ShowApplySummary = true;
             int loginBlockCount = blocksToApply.Count(IsLoginBlock);
             int deletedBlockCount = blocksToApply.Count((BlockReviewItem block) => block.IsDeleted);

@@ -221,7 +221,10 @@ public class StudioEditTests : IDisposable
         Assert.All(connections, c => Assert.Equal(flowOfBlock[headers[c[0]]], flowOfBlock[headers[c[1]]]));
         var texts = TestData.Rows(workbook, "LTextEntity29").ToDictionary(r => r[1], r => r[0]);
         Assert.Equal(3, texts.Values.Count(text => text == "tester"));
-        Assert.Equal(3, texts.Values.Count(text => text == "https://env.example.test/"));
+        // Each login's URL is the text its Url property's TokenizedText child points at.
+        var urlIds = blocks.Where(b => b[0] == "Login").Select(b => properties.Single(p => p[0] == b[8] && p[4] == "Url")[12]).ToList();
+        Assert.Equal(3, urlIds.Count);
+        Assert.All(urlIds, urlId => Assert.Equal("https://env.example.test/", texts[properties.Single(p => p[1] == urlId && p[4] == "TokenizedText")[7]]));
         var linesId = blocks.Single(b => b[0] == "Select Row Lines")[8];
         var rowIndexId = properties.Single(p => p[0] == linesId && p[4] == "RowIndex")[12];
         Assert.Equal("3", texts[properties.Single(p => p[1] == rowIndexId)[7]]);

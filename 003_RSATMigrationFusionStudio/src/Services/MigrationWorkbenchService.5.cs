@@ -86,9 +86,9 @@ public sealed partial class MigrationWorkbenchService
         bool usernameValueChanged = !string.Equals(reviewBlock.UsernameValue, reviewBlock.OriginalUsernameValue, StringComparison.Ordinal);
         if (usernameValueChanged)
         {
-            // Login fields may be stored under an alias or as a tokenized property; they are
-            // reshaped to a plain text "UserName" first so the write below finds the canonical
-            // key.
+            // Login fields may be stored under an alias or as a TypeTextBlock with a TokenizedText
+            // child; they are reshaped to a plain text "UserName" first so the write below finds
+            // the canonical key.
             EnsureLoginFieldShape(block, "UserName", "Username");
             UpdateBlockTextValue(block, "UserName", reviewBlock.UsernameValue);
         }
@@ -317,9 +317,9 @@ public sealed partial class MigrationWorkbenchService
         var prop = Result.Assets.FlowProperties.FirstOrDefault(p => p.ParentBuildingBlockId == block.Id && string.Equals(p.Key, key, StringComparison.Ordinal));
         if (prop == null) return;
 
-        // Tokenized properties keep their text on a TokenizedText child; one is created with a
+        // TypeTextBlock properties keep their text on a TokenizedText child; one is created with a
         // fresh value id when none holds a value.
-        if (prop.Type == FlowPropertyType.TokenizedText)
+        if (prop.Type == FlowPropertyType.TypeTextBlock)
         {
             var tokenizedChild = Result.Assets.FlowProperties.FirstOrDefault(p =>
                 p.ParentBuildingBlockId == block.Id &&
@@ -432,7 +432,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        if (prop.Type != FlowPropertyType.TokenizedText)
+        if (prop.Type != FlowPropertyType.TypeTextBlock)
         {
             prop.Key = canonicalKey;
             prop.Type = FlowPropertyType.Text;

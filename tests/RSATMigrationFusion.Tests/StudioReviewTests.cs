@@ -133,6 +133,24 @@ public class StudioReviewTests : IDisposable
         workbench.SelectDependencyConsumer(dependency);
         Assert.Equal("CheckCustomer_102", workbench.SelectedFlow!.Name);
         Assert.Equal(("LoadVariable", dependency.VariableName), (workbench.SelectedBlock!.Type, workbench.SelectedBlock.VariableName));
+
+        // With RSAT's local store titling 101, the producer is still found by its folder id.
+        var store = Path.Combine(_work, "store.tsv");
+        File.WriteAllText(store, "101\tCreate a customer\tSuite\n");
+        var previous = Environment.GetEnvironmentVariable("RSAT_LOCAL_STORE");
+        Environment.SetEnvironmentVariable("RSAT_LOCAL_STORE", store);
+        try
+        {
+            var titled = Workbench(input);
+            titled.Request.NoLocal = false;
+            await titled.BuildReviewAsync();
+            titled.SelectDependencyProducer(Assert.Single(titled.Result!.Summary.Flows.SelectMany(f => f.Dependencies)));
+            Assert.Equal("CreateCustomer_101 Create a customer", titled.SelectedFlow?.Name);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("RSAT_LOCAL_STORE", previous);
+        }
     }
 
     [Fact]

@@ -236,11 +236,11 @@ public sealed class MigrationService
                 .Select(flowchart => flowchart.Title)
                 .Where(title => !string.IsNullOrWhiteSpace(title))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            // If two test cases share an id, the first one is kept, so producer lookup stays
-            // deterministic.
+            // Keyed by the folder id before any local title, as placeholders name it. If two test
+            // cases share an id, the first one is kept, so producer lookup stays deterministic.
             var testCaseById = testCases
                 .Where(t => !string.IsNullOrWhiteSpace(t.TestCaseId))
-                .GroupBy(t => t.TestCaseId!, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(t => t.TestCaseId!.Split(' ')[0], StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             foreach (var flowchart in assets.Flowcharts)

@@ -43,8 +43,9 @@ public static class CliApplication
                 return 0;
             }
 
-            // On a parse error the lambda is skipped and Run still returns 0.
-            Parser.Default.ParseArguments<Parameters>(args)
+            // On a parse error the lambda is skipped and Run returns 1; asking for help or the
+            // version is no error.
+            var parserResult = Parser.Default.ParseArguments<Parameters>(args)
                 .WithParsed(parameters =>
                 {
                     if (string.IsNullOrEmpty(parameters.Input))
@@ -79,7 +80,7 @@ public static class CliApplication
                     return;
                 });
 
-            return 0;
+            return parserResult is NotParsed<Parameters> notParsed && !notParsed.Errors.IsHelp() && !notParsed.Errors.IsVersion() ? 1 : 0;
         }
         catch (Exception ex)
         {

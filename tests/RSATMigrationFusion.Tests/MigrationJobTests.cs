@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
 using ClosedXML.Excel;
@@ -74,6 +75,33 @@ public class MigrationJobTests : IDisposable
     }
 
     [Fact]
+    public void Migrate_HandlerRules_GiveTheSameStepsJsonOnAnyHostCulture()
+    {
+        var zip = Path.Combine(_work, "rules.zip");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0, CliApplication.Run(new[] { "-i", TestData.HandlerRules, "-n", "-o", zip, "-m", Path.Combine(_work, "tmp") }));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        using var archive = ZipFile.OpenRead(zip);
+        using var json = JsonDocument.Parse(archive.GetEntry("EditCustomer_201.json")!.Open());
+        var actions = json.RootElement.GetProperty("actions").EnumerateArray()
+            .ToDictionary(a => a.GetProperty("description").GetString()!);
+        Assert.Contains("Open All customers", actions.Keys);
+        Assert.Equal("true", actions["General"].GetProperty("value").GetString());
+        Assert.Equal("03/05/2024 13:30:00", actions["Created"].GetProperty("value").GetString());
+        // The popup in BankGrid counts as a grid interaction, so the checkbox validation after it
+        // takes that grid.
+        Assert.Equal("BankGrid", actions["Active"].GetProperty("locator").GetProperty("grid").GetProperty("controlName").GetString());
+    }
+
+    [Fact]
     public void FolderWithoutAttachments_ListedInLocalStore_IsSkippedAndLogged()
     {
         var result = WithStore("104\tArchived check\tSales suite\n", () => Prepare(noLocal: false));
@@ -142,9 +170,10 @@ public class MigrationJobTests : IDisposable
     [Fact]
     public void LocalStore_TitlesNameFlows_SuitesNameFolders_OrderSortsFolders()
     {
-        var store = "103\tFilter sales orders\tSales suite\n102\tCheck customer\tCustomer suite\n101\tCreate customer\tCustomer suite\n";
+        var store = "103\tFilter sales orders\tSales suite\n102\tCheck customer\tCustomer suite\n101\tCreate/update customer\tCustomer suite\n";
 
-        var tree = WithStore(store, () => Prepare(noLocal: false)).Assets!.FlowTreeHierarchy;
+        var result = WithStore(store, () => Prepare(noLocal: false));
+        var tree = result.Assets!.FlowTreeHierarchy;
 
         var folders = tree.Where(i => i.Type == FlowTreeHierarchyItemType.Folder).ToDictionary(i => i.Id, i => i.Title);
         var flows = tree.Where(i => i.Type == FlowTreeHierarchyItemType.Flow)
@@ -153,16 +182,22 @@ public class MigrationJobTests : IDisposable
         {
             ("FilterOrders_103 Filter sales orders", "Sales suite"),
             ("CheckCustomer_102 Check customer", "Customer suite"),
-            ("CreateCustomer_101 Create customer", "Customer suite")
+            ("CreateCustomer_101 Create/update customer", "Customer suite")
         }, flows);
+
+        // The title's slash can't stand in a file name, so the recorder JSON takes '_' there.
+        new MigrationService().ExportPackage(result);
+        using var archive = ZipFile.OpenRead(result.ZipFilePath);
+        Assert.Contains(archive.Entries, e => e.FullName == "CreateCustomer_101 Create_update customer.json");
     }
 
     [Fact]
-    public void Cli_WithoutInputOption_ReturnsOne()
+    public void Cli_WithoutInputOption_OrWithAnUnknownOption_ReturnsOne()
     {
         var zip = Path.Combine(_work, "none.zip");
 
         Assert.Equal(1, CliApplication.Run(new[] { "-n", "-o", zip, "-m", Path.Combine(_work, "tmp") }));
+        Assert.Equal(1, CliApplication.Run(new[] { "-i", Input, "--no-such-option", "-o", zip }));
         Assert.False(File.Exists(zip));
     }
 

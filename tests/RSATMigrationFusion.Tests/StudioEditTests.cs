@@ -104,15 +104,15 @@ public class StudioEditTests : IDisposable
         // is made a match in the same flow by giving it the same title and control.
         var peer = Edit(workbench, Orders, "Sales orders", block => (block.Title, block.ControlName) = ("Click Modules", "Modules"));
         await workbench.ApplySelectedBlockEdits();
-        var source = Edit(workbench, Orders, "Click Modules", block => block.LocatorStrategy = "#modules");
+        var source = Edit(workbench, Orders, "Click Modules", block => (block.LocatorStrategy, block.Title) = ("#modules", "Open modules"));
         var otherFlow = Block(workbench, "CreateCustomer_101", "Click Modules");
 
         workbench.BulkEditScope = scope;
         await workbench.ApplySelectedBlockEdits();
 
         Assert.Equal("#modules", source.LocatorStrategy);
-        Assert.Equal(sameFlowCopied, peer.LocatorStrategy == "#modules");
-        Assert.Equal(otherFlowCopied, otherFlow.LocatorStrategy == "#modules");
+        Assert.Equal(sameFlowCopied, (peer.LocatorStrategy, peer.Title) == ("#modules", "Open modules"));
+        Assert.Equal(otherFlowCopied, (otherFlow.LocatorStrategy, otherFlow.Title) == ("#modules", "Open modules"));
         Assert.Equal(1 + (sameFlowCopied ? 1 : 0) + (otherFlowCopied ? 1 : 0), workbench.AppliedBlocksSummary.Count);
         Assert.DoesNotContain(workbench.Result!.Summary.Flows.SelectMany(flow => flow.Blocks), workbench.HasPendingChangesForBlock);
     }

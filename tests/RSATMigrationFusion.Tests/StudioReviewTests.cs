@@ -192,6 +192,12 @@ public class StudioReviewTests : IDisposable
         Assert.Contains("Showing active-row items", page.Find(".diagnostics-panel .info-panel").TextContent);
         page.FindAll(".stat-button").Single(b => b.TextContent.Contains("Unmigrated")).Click();
         Assert.Empty(page.FindAll(".diagnostic-item"));
+
+        // Export stops at the logins' missing usernames; a package that isn't ready and still has
+        // issues shows the Review stage.
+        Button(page, "Export Package").Click();
+        Assert.True(workbench.HasPreflightIssues && workbench.HasDiagnostics);
+        Assert.Equal("Review", page.Find(".workflow-compact-chip.active").TextContent);
     }
 
     private static AngleSharp.Dom.IElement Button(IRenderedComponent<Home> page, string text)

@@ -10,6 +10,12 @@ internal static class TestData
     public static string Input { get; } = FindUp(Path.Combine("data", "rsat-input"));
 
     /// <summary>
+    /// One test case (201) whose steps each hit a handler rule: a menu path without "Go to", an
+    /// expander opened, a date-time input, a grid popup before a checkbox validation.
+    /// </summary>
+    public static string HandlerRules { get; } = FindUp(Path.Combine("data", "rsat-finds"));
+
+    /// <summary>
     /// A sheet's rows below its header, each as the text of its cells up to the header's width.
     /// </summary>
     public static List<string[]> Rows(XLWorkbook workbook, string sheet)

@@ -299,7 +299,7 @@ namespace RSATMigrationFusion.Generators
         {
             if (string.IsNullOrWhiteSpace(step.UserActionType))
             {
-                return false;
+                return string.Equals(step.CommandName, "RequestPopup", StringComparison.OrdinalIgnoreCase);
             }
 
             return string.Equals(step.UserActionType, "Input", StringComparison.OrdinalIgnoreCase) ||

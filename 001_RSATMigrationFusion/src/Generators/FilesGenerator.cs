@@ -4,9 +4,12 @@ using RSATMigrationFusion.Objects;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 
 namespace RSATMigrationFusion.Generators
 {
@@ -59,8 +62,8 @@ namespace RSATMigrationFusion.Generators
                 if (string.IsNullOrEmpty(item.XPath))
                 {
                     var locatorTemplate = ResourceHelper.ReadTextResource("Resources.LocatorParentBasedTemplate.json");
-                    // Plain string replacement is used, so XPath or control-id text is inserted
-                    // into the JSON template without any escaping.
+                    // Plain string replacement is used, so control-id text is inserted into the
+                    // JSON template without any escaping.
                     locatorBody = locatorTemplate
                         .Replace("{ControlId}", item.D365ControlId)
                         .Replace("{SpecifierId}", guid.ToString());
@@ -68,8 +71,9 @@ namespace RSATMigrationFusion.Generators
                 else
                 {
                     var locatorTemplate = ResourceHelper.ReadTextResource("Resources.LocatorXpathTemplate.json");
+                    // The XPath is JSON-escaped, as it may hold quotes or backslashes.
                     locatorBody = locatorTemplate
-                        .Replace("{XPath}", item.XPath)
+                        .Replace("{XPath}", JsonEncodedText.Encode(item.XPath, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString())
                         .Replace("{SpecifierId}", guid.ToString());
                 }
 
@@ -95,7 +99,7 @@ namespace RSATMigrationFusion.Generators
             var templatePath = System.IO.Path.Join(tempFolder, "template.xlsx");
             File.WriteAllBytes(templatePath, workbookAsBytes);
 
-            var workbook = new XLWorkbook(templatePath);
+            using var workbook = new XLWorkbook(templatePath);
             var flowTreeHierarchyItem0Sheet = workbook.Worksheets.First(w => w.Name == "FlowTreeHierarchyItem0");
             var hierarchyItemMetadata1Sheet = workbook.Worksheets.First(w => w.Name == "HierarchyItemMetadata1");
             var flowTreeHierarchyItemSortOrder2Sheet = workbook.Worksheets.First(w => w.Name == "FlowTreeHierarchyItemSortOrder2");
@@ -127,8 +131,8 @@ namespace RSATMigrationFusion.Generators
                 // These are local time with an offset, written as text in ExcelTimestampFormat,
                 // even though the column is named CreatedUtc. Created and updated are read
                 // separately, so they can differ by a tick.
-                flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "G").Value = DateTime.Now.ToString(ExcelTimestampFormat); //CreatedUtc
-                flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "H").Value = DateTime.Now.ToString(ExcelTimestampFormat); //UpdatedUtc
+                flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "G").Value = DateTime.Now.ToString(ExcelTimestampFormat, CultureInfo.InvariantCulture); //CreatedUtc
+                flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "H").Value = DateTime.Now.ToString(ExcelTimestampFormat, CultureInfo.InvariantCulture); //UpdatedUtc
                 flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "I").Value = item.PreviousSiblingId.ToString(); //Previous Sibling Id
                 flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "J").Value = "RSAT"; //Created by
                 flowTreeHierarchyItem0Sheet.Cell(flowTreeHierarchyItem0LastRow, "K").Value = item.Id.ToString(); //Id
@@ -176,8 +180,8 @@ namespace RSATMigrationFusion.Generators
                 flowInfo3Sheet.Cell(flowInfo3LastRow, "J").Value = Guid.NewGuid().ToString(); //RuntimeFlowId
                 flowInfo3Sheet.Cell(flowInfo3LastRow, "K").Value = ""; //TestRunPauseOnErrorTimeout
                 flowInfo3Sheet.Cell(flowInfo3LastRow, "L").Value = ""; //Variables
-                flowInfo3Sheet.Cell(flowInfo3LastRow, "M").Value = DateTime.Now.ToString(ExcelTimestampFormat); //CreatedUtc
-                flowInfo3Sheet.Cell(flowInfo3LastRow, "N").Value = DateTime.Now.ToString(ExcelTimestampFormat); //UpdatedUtc
+                flowInfo3Sheet.Cell(flowInfo3LastRow, "M").Value = DateTime.Now.ToString(ExcelTimestampFormat, CultureInfo.InvariantCulture); //CreatedUtc
+                flowInfo3Sheet.Cell(flowInfo3LastRow, "N").Value = DateTime.Now.ToString(ExcelTimestampFormat, CultureInfo.InvariantCulture); //UpdatedUtc
                 flowInfo3Sheet.Cell(flowInfo3LastRow, "O").Value = item.Title; //Title
                 flowInfo3Sheet.Cell(flowInfo3LastRow, "P").Value = "Flow"; //Type is always "Flow"
                 flowInfo3Sheet.Cell(flowInfo3LastRow, "Q").Value = "False"; //Disabled
@@ -306,8 +310,8 @@ namespace RSATMigrationFusion.Generators
                 webElementInfo9Sheet.Cell(webElementInfo9LastRow, "F").Value = item.SelectedStrategyId.ToString(); //SelectedStrategyId
                 webElementInfo9Sheet.Cell(webElementInfo9LastRow, "G").Value = item.SelectedStrategyHolder; //SelectedStrategyHolder
                 webElementInfo9Sheet.Cell(webElementInfo9LastRow, "H").Value = ""; //ValidationExpression (empty)
-                webElementInfo9Sheet.Cell(webElementInfo9LastRow, "I").Value = DateTime.Now.ToString(ExcelTimestampFormat); //CreatedUtc
-                webElementInfo9Sheet.Cell(webElementInfo9LastRow, "J").Value = DateTime.Now.ToString(ExcelTimestampFormat); //UpdatedUtc
+                webElementInfo9Sheet.Cell(webElementInfo9LastRow, "I").Value = DateTime.Now.ToString(ExcelTimestampFormat, CultureInfo.InvariantCulture); //CreatedUtc
+                webElementInfo9Sheet.Cell(webElementInfo9LastRow, "J").Value = DateTime.Now.ToString(ExcelTimestampFormat, CultureInfo.InvariantCulture); //UpdatedUtc
                 webElementInfo9Sheet.Cell(webElementInfo9LastRow, "K").Value = item.Title; //Title (optional name to refer to this webelement)
                 webElementInfo9Sheet.Cell(webElementInfo9LastRow, "L").Value = "WebElement"; //Type (fixed value - always "WebElement")
                 webElementInfo9Sheet.Cell(webElementInfo9LastRow, "M").Value = "False"; //Deprecated

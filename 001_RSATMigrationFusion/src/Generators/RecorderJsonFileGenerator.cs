@@ -30,9 +30,11 @@ namespace RSATMigrationFusion.Generators
             {
                 string jsonString = JsonSerializer.Serialize(json.TestCaseJson, writeOptions);
 
-                // The file name falls back to the id when the name is null. Two cases with the
-                // same name overwrite each other's file.
+                // The file name falls back to the id when the name is null. Characters a file name
+                // can't hold, path separators among them, become '_', so the file stays in the
+                // folder. Two cases with the same name overwrite each other's file.
                 var flowName = json.TestCaseName != null ? json.TestCaseName + ".json" : json.TestCaseId + ".json";
+                flowName = string.Join("_", flowName.Split(Path.GetInvalidFileNameChars().Append('\\').ToArray()));
 
                 File.WriteAllText(Path.Join(tempFolder, flowName), jsonString);
             }

@@ -288,7 +288,7 @@ public static class RsatGenerator
         {
             try
             {
-                var workbook = new XLWorkbook(excelFile);
+                using var workbook = new XLWorkbook(excelFile);
                 // Values are taken only from the worksheet named exactly "TestCaseSteps", compared
                 // case-sensitively. If that sheet is absent the map is null rather than empty.
                 var excelWorksheet = workbook.Worksheets.FirstOrDefault(w => w.Name == "TestCaseSteps");

@@ -30,11 +30,11 @@ public partial class Home
             return WorkflowStage.Apply;
         }
 
-        // A result whose package is not ready jumps straight to Deliver, even when diagnostics
-        // exist. This must run before the Review check, or Deliver would be hidden behind Review.
+        // A result whose package is not ready shows Review while diagnostics remain, whatever the
+        // last action was; with none left it shows Deliver.
         if (Workbench.HasResult && !Workbench.IsPackageReady)
         {
-            return WorkflowStage.Deliver;
+            return Workbench.HasDiagnostics ? WorkflowStage.Review : WorkflowStage.Deliver;
         }
 
         // Review is shown only right after an analysis or a loaded session, and only when

@@ -80,8 +80,8 @@ public sealed partial class MigrationWorkbenchService
 
     /// <summary>
     /// The parts are joined with '|', so a block with form "F", control "C" and no other values
-    /// gives "F|C|||". The key includes the current ControlName and Title, so a block stops
-    /// matching its former peers once either of these is edited.
+    /// gives "F|C|||". The key takes the last applied ControlName and Title, so a block still
+    /// matches its peers while an edit of either is pending.
     /// </summary>
     private static string GetBlockMatchKey(BlockReviewItem block)
     {
@@ -90,8 +90,8 @@ public sealed partial class MigrationWorkbenchService
             block.SourceStep?.FormId ?? string.Empty,
             block.SourceStep?.ControlName ?? string.Empty,
             block.SourceStep?.ControlLabel ?? string.Empty,
-            block.ControlName ?? string.Empty,
-            block.Title ?? string.Empty
+            block.OriginalControlName ?? string.Empty,
+            block.OriginalTitle ?? string.Empty
         });
     }
 

@@ -64,14 +64,13 @@ internal static class FusionExpandedChangedHandler
 
         SetD365PanelStateBlock.Create(flowchartId, expanderTitle, locatorJson, assets, !toBeExpanded);
 
-        // The step value is the inverse of toBeExpanded: "1" writes "false" and anything else
-        // writes "true".
+        // The step value is toBeExpanded: "1" writes "true" and anything else writes "false".
         stepsJSON.Actions.Add(new JSONStep
         {
             Description = step.ControlLabel ?? "",
             Locator = locator,
             ActionType = locator.BrowserAction,
-            Value = step.Value == "1" ? "false" : "true"
+            Value = step.Value == "1" ? "true" : "false"
         });
     }
 }

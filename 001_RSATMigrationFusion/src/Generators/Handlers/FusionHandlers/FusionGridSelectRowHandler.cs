@@ -241,9 +241,9 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
             var formattedLabel = step.PreviousStepControlName;
             if (dropdownBlock != null)
             {
-                // Only the first header, dictionary and text properties of the block are removed,
-                // together with the text entities behind the last two. Any other child properties
-                // stay in assets.
+                // The first header, dictionary and text properties of the block are removed,
+                // together with the text entities behind the last two, then whatever properties
+                // of the block are left (the other dictionary, the index and its tokenized text).
                 formattedLabel = dropdownBlock.Title; 
                 // Remove related FlowProperty and LTextEntity
                 var titleProp = assets.FlowProperties.FirstOrDefault(x => x.ParentBuildingBlockId == dropdownBlock.Id && x.Type == FlowPropertyType.Header);
@@ -264,6 +264,11 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                     var ltext = assets.LTextEntities.FirstOrDefault(x => x.Id == locatorProp.ValueId);
                     assets.LTextEntities.Remove(ltext);
                     assets.FlowProperties.Remove(locatorProp);
+                }
+                foreach (var leftoverProp in assets.FlowProperties.Where(x => x.ParentBuildingBlockId == dropdownBlock.Id).ToList())
+                {
+                    assets.LTextEntities.RemoveAll(x => x.Id == leftoverProp.ValueId);
+                    assets.FlowProperties.Remove(leftoverProp);
                 }
                 assets.BuildingBlocks.Remove(dropdownBlock);
             }
@@ -342,7 +347,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                     {
                         var ltext = assets.LTextEntities.FirstOrDefault(x => x.Id == flowProp.ValueId);
                         if (ltext != null)
-                            ltext.Value = AddToSelectedOnly(ltext.Value ?? "", value).Replace("\r\n", "");
+                            ltext.Value = AddToSelectedOnly(ltext.Value ?? "", value).Replace("\r\n", "\n");
                     }
                 }
                 else

@@ -419,11 +419,10 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
         {
             if (string.Equals(controlType, ControlTypeDateTime, StringComparison.OrdinalIgnoreCase))
             {
-                if (DateTime.TryParse(value, out var parsedDateTime))
+                if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDateTime))
                 {
-                    // The output depends on the machine's current culture, so the same step can
-                    // produce different text on different hosts.
-                    return parsedDateTime.ToString(CultureInfo.CurrentCulture);
+                    // Invariant culture gives the same text for the same step on every host.
+                    return parsedDateTime.ToString(CultureInfo.InvariantCulture);
                 }
                 return value;
             }

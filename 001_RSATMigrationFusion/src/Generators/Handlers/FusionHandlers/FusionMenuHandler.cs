@@ -122,13 +122,13 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
         }
 
         /// <summary>
-        /// The first part must contain "Go to", or indexing [1] throws. Dots are removed, so "Go to
-        /// Sales." becomes "Sales".
+        /// The first part drops the text up to "Go to", when it has one. Dots are removed, so "Go
+        /// to Sales." becomes "Sales".
         /// </summary>
         private static string DetermineTitle(int index, string[] descParts)
         {
             return index == 0
-                ? descParts[0].Split("Go to")[1].Trim().Replace(DotChar.ToString(), EmptyString)
+                ? descParts[0].Split("Go to")[^1].Trim().Replace(DotChar.ToString(), EmptyString)
                 : descParts[index].Trim().Replace(DotChar.ToString(), EmptyString);
         }
 

@@ -107,10 +107,6 @@ internal static class LoadVariableBuildingBlock
         assets.LTextEntities.Add(new LTextEntity { Id = valueId, Value = "AutomationRun" });
     }
 
-    /// <summary>
-    /// This Text property has LType LSignal while its Value names LTextEntity and an entity is
-    /// still added with the shared id.
-    /// </summary>
     private static void AddDefaultTextProperty(BuildingBlock block, Assets assets, string defaultValue = EmptyString)
     {
         var valueId = Guid.NewGuid();
@@ -123,7 +119,7 @@ internal static class LoadVariableBuildingBlock
             Title = EmptyString,
             SortOrder = SortOrderFour,
             ValueId = valueId,
-            LType = LSignalType,
+            LType = LTextType,
             Value = LTextEntityValueType,
             ConnectedTo = EmptyString
         });

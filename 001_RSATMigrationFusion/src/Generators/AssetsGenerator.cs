@@ -171,16 +171,15 @@ namespace RSATMigrationFusion.Generators
                     // Picks a row only when the action second from the end of the recorded list
                     // targets the quick filter control; fewer than two actions always falls
                     // through to the back button.
-                    var substringResult = false;
-                    var variableIn = "";
+                    var previousActionIsQuickFilter = false;
                     if (d365Json.Actions.Count >= 2)
                     {
-                        substringResult = d365Json.Actions[d365Json.Actions.Count - 2].Locator.ControlName == "QuickFilterControl";
+                        previousActionIsQuickFilter = d365Json.Actions[d365Json.Actions.Count - 2].Locator.ControlName == "QuickFilterControl";
                     }
 
-                    if (substringResult)
+                    if (previousActionIsQuickFilter)
                     {
-                        FusionGridSelectRowHandler.AddRowSelectionBlock(step, flowId, assets, d365Json, variableIn);
+                        FusionGridSelectRowHandler.AddRowSelectionBlock(step, flowId, assets, d365Json, "");
                     }
                     else
                     {

@@ -323,12 +323,12 @@ namespace RSATMigrationFusion.Generators
 
             int connectedPropertyInfo8LastRow = GetWorksheetStartRow(connectedPropertyInfo8Sheet);
             //Used for defining how properties are connected.
-            foreach (var description in calvanixAssets.FlowPropertyConnections)
+            foreach (var connection in calvanixAssets.FlowPropertyConnections)
             {
                 connectedPropertyInfo8LastRow++;
-                connectedPropertyInfo8Sheet.Cell(connectedPropertyInfo8LastRow, "A").Value = description.OutputFlowPropertyId.ToString();
-                connectedPropertyInfo8Sheet.Cell(connectedPropertyInfo8LastRow, "B").Value = description.InputFlowPropertyId.ToString();
-                connectedPropertyInfo8Sheet.Cell(connectedPropertyInfo8LastRow, "C").Value = description.Id.ToString();
+                connectedPropertyInfo8Sheet.Cell(connectedPropertyInfo8LastRow, "A").Value = connection.OutputFlowPropertyId.ToString();
+                connectedPropertyInfo8Sheet.Cell(connectedPropertyInfo8LastRow, "B").Value = connection.InputFlowPropertyId.ToString();
+                connectedPropertyInfo8Sheet.Cell(connectedPropertyInfo8LastRow, "C").Value = connection.Id.ToString();
             }
 
             // The workbook file name is a new GUID each run, so callers must find the .xlsx by

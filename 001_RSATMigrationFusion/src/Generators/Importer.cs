@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using RSATMigrationFusion.Services;
 using static RSATMigrationFusion.NLogger;
 using System;
 using System.IO;
@@ -18,13 +19,13 @@ namespace RSATMigrationFusion.Generators
         /// Runs only the folder create-or-lookup step, so a bad key, scope or team fails before any
         /// package is sent.
         /// </summary>
-        public static void ValidateDestination(string apiKey, string controllerUrl, string teamId, string targetFolder, int timeoutSeconds = 300, Action<string>? log = null)
+        public static void ValidateDestination(string apiKey, string controllerUrl, string teamId, string targetFolder, int timeoutSeconds = MigrationRequest.DefaultControllerTimeoutSeconds, Action<string>? log = null)
         {
             using var client = CreateClient(controllerUrl, timeoutSeconds);
             ResolveOrCreateFolder(client, apiKey, teamId, targetFolder, log);
         }
 
-        public static void Import(string zipFile, string apiKey, string controllerUrl, string teamId, string targetFolder, int timeoutSeconds = 300, Action<string>? log = null)
+        public static void Import(string zipFile, string apiKey, string controllerUrl, string teamId, string targetFolder, int timeoutSeconds = MigrationRequest.DefaultControllerTimeoutSeconds, Action<string>? log = null)
         {
             using var client = CreateClient(controllerUrl, timeoutSeconds);
             Logger.Info("Importing '{0}' into Leapwork controller '{1}'.", zipFile, controllerUrl);
@@ -61,10 +62,10 @@ namespace RSATMigrationFusion.Generators
             }
             else if (response.StatusCode != HttpStatusCode.OK)
             {
-                var responseContent1 = ReadResponseContent(response);
+                var responseContent = ReadResponseContent(response);
                 log?.Invoke($"Leapwork import failed response: {(int)response.StatusCode} {response.StatusCode}");
-                log?.Invoke($"Leapwork import failed body: {responseContent1}");
-                throw new Exception("Could not perform import in Leapwork: " + responseContent1);
+                log?.Invoke($"Leapwork import failed body: {responseContent}");
+                throw new Exception("Could not perform import in Leapwork: " + responseContent);
             }
 
             log?.Invoke($"Leapwork import response: {(int)response.StatusCode} {response.StatusCode}");
@@ -118,26 +119,26 @@ namespace RSATMigrationFusion.Generators
             else if (response.StatusCode == HttpStatusCode.Conflict)
             {
                 // folder already exists - list hierarchy and filter according to title to find folder Id
-                var apiFragment2 = $"/api/v4/hierarchy/Folder";
+                var lookupFragment = $"/api/v4/hierarchy/Folder";
 
-                using var request2 = new HttpRequestMessage(HttpMethod.Get, apiFragment2);
-                request2.Headers.Add("AccessKey", apiKey);
-                request2.Headers.Add("Accept", "application/json");
+                using var lookupRequest = new HttpRequestMessage(HttpMethod.Get, lookupFragment);
+                lookupRequest.Headers.Add("AccessKey", apiKey);
+                lookupRequest.Headers.Add("Accept", "application/json");
 
-                log?.Invoke($"Leapwork folder lookup request: GET {ResolveRequestUri(client, request2)}");
-                using var response2 = Send(client, request2, log, "lookup target folder");
-                var responseContent2 = ReadResponseContent(response2);
-                log?.Invoke($"Leapwork folder lookup response: {(int)response2.StatusCode} {response2.StatusCode}");
-                log?.Invoke($"Leapwork folder lookup body: {responseContent2}");
-                if (response2.StatusCode != HttpStatusCode.OK)
+                log?.Invoke($"Leapwork folder lookup request: GET {ResolveRequestUri(client, lookupRequest)}");
+                using var lookupResponse = Send(client, lookupRequest, log, "lookup target folder");
+                var lookupContent = ReadResponseContent(lookupResponse);
+                log?.Invoke($"Leapwork folder lookup response: {(int)lookupResponse.StatusCode} {lookupResponse.StatusCode}");
+                log?.Invoke($"Leapwork folder lookup body: {lookupContent}");
+                if (lookupResponse.StatusCode != HttpStatusCode.OK)
                 {
                     throw new Exception(
                         $"Could not resolve target folder '{targetFolder}'. " +
-                        $"Folder lookup failed with {(int)response2.StatusCode} {response2.StatusCode}. " +
-                        $"Response: {responseContent2}");
+                        $"Folder lookup failed with {(int)lookupResponse.StatusCode} {lookupResponse.StatusCode}. " +
+                        $"Response: {lookupContent}");
                 }
 
-                var responses = JsonConvert.DeserializeObject<dynamic>(responseContent2);
+                var responses = JsonConvert.DeserializeObject<dynamic>(lookupContent);
                 // Matching is exact and case-sensitive on Title. If several folders share the
                 // title, the last one in the listing wins.
                 foreach (var r in responses)

@@ -59,15 +59,13 @@ public static class RsatGenerator
             .GetDirectories(rsatFolder)
             .Where(folder => Directory.Exists(Path.Combine(folder, "attachments")))
             .Select(Path.GetFileName)
-            .Cast<string>()
             .Where(f => !string.IsNullOrWhiteSpace(f))
             .OrderBy(f => f, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-        var fallback = orderedFolderFallback;
         var folderOrder = sortedCaseFolders.Count == 0
-            ? fallback
-            : sortedCaseFolders.Concat(fallback.Except(sortedCaseFolders, StringComparer.OrdinalIgnoreCase)).ToList();
+            ? orderedFolderFallback
+            : sortedCaseFolders.Concat(orderedFolderFallback.Except(sortedCaseFolders, StringComparer.OrdinalIgnoreCase)).ToList();
 
         // Each parallel iteration writes only its own slot, so the output keeps folder order even
         // though folders finish in any order. A slot stays null when its folder produced no test
@@ -88,9 +86,9 @@ public static class RsatGenerator
 
         // A folder can leave both slots null when the recording has no RootScope. Such a folder
         // appears in neither list.
-        var orderedTestCases = testCases.Where(testCase => testCase != null).Cast<RsatTestCase>().ToList();
+        var orderedTestCases = testCases.Where(testCase => testCase != null).ToList();
         var orderedSkippedFolders =
-            skippedFolders.Where(folder => folder != null).Cast<SkippedTestCaseFolder>().ToList();
+            skippedFolders.Where(folder => folder != null).ToList();
 
         return new GenerationResult
         {
@@ -170,7 +168,7 @@ public static class RsatGenerator
             };
         }
 
-        // NOTE: RSAT recordings usually include '<name>.xml' (recording) and the code-first podor definition as '<name>_Base.xml'.
+        // NOTE: RSAT recordings usually include '<name>.xml' (recording) and the code-first step definition as '<name>_Base.xml'.
         // Prefer the non-Base file deterministically.
         var recordingXmlFile = xmlFiles
             .FirstOrDefault(x => !x.EndsWith("_Base.xml", StringComparison.OrdinalIgnoreCase));
@@ -424,8 +422,8 @@ public static class RsatGenerator
                     continue;
                 }
 
-                var value = (element.Attributes!["i:type"]?.Value ?? "");
-                if (value == "Scope")
+                var nodeType = element.Attributes!["i:type"]?.Value ?? "";
+                if (nodeType == "Scope")
                 {
                     ParseScope(testCase, element, recordingXmlDoc, compilationModel, parserState);
                     continue;
@@ -594,7 +592,7 @@ public static class RsatGenerator
                 namespaceManager.AddNamespace("d7", "http://schemas.microsoft.com/2003/10/Serialization/Arrays");
                 var navNodes = navPath.SelectNodes("d7:string", namespaceManager);
                 navigationPath =
-                    navNodes?.Cast<System.Xml.XmlNode>().Select((System.Xml.XmlNode n) => n.InnerText).ToList() ?? [];
+                    navNodes?.Cast<XmlNode>().Select(n => n.InnerText).ToList() ?? [];
             }
         }
 

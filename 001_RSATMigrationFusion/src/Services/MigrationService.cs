@@ -797,25 +797,25 @@ public sealed class MigrationService
                     property.ValueId != null);
 
                 if (tokenizedProperty?.ValueId != null &&
-                    lookup.TextValuesById.TryGetValue(tokenizedProperty.ValueId.Value, out var tokenizedChild))
+                    lookup.TextValuesById.TryGetValue(tokenizedProperty.ValueId.Value, out var tokenizedValue))
                 {
-                    return tokenizedChild;
+                    return tokenizedValue;
                 }
             }
 
             if (matchingProperty.ValueId != null &&
-                lookup.TextValuesById.TryGetValue(matchingProperty.ValueId.Value, out var directChild))
+                lookup.TextValuesById.TryGetValue(matchingProperty.ValueId.Value, out var directValue))
             {
-                return directChild;
+                return directValue;
             }
 
-            lookup.FlowPropertiesByParentPropertyId.TryGetValue(matchingProperty.Id, out var siblingProperties);
-            var siblingTokenized = siblingProperties?.FirstOrDefault(property =>
+            lookup.FlowPropertiesByParentPropertyId.TryGetValue(matchingProperty.Id, out var valuedChildProperties);
+            var valuedChild = valuedChildProperties?.FirstOrDefault(property =>
                 property.ParentBuildingBlockId == block.Id && property.ValueId != null);
 
-            return siblingTokenized?.ValueId != null &&
-                   lookup.TextValuesById.TryGetValue(siblingTokenized.ValueId.Value, out var siblingValue)
-                ? siblingValue
+            return valuedChild?.ValueId != null &&
+                   lookup.TextValuesById.TryGetValue(valuedChild.ValueId.Value, out var childValue)
+                ? childValue
                 : string.Empty;
         }
 

@@ -39,7 +39,7 @@ internal static class FusionCloseHandler
         // "Click Back" title.
         if (string.IsNullOrWhiteSpace(control))
         {
-            // Preserve behavior by emitting a back click when the close command omits a control name.
+            // Emit a back click when the close command omits a control name.
             CreateClickStep(flowchartId, BackTitle, DefaultBackControl, d365Url, tempFolder, assets, stepsJSON, DefaultBackControl, step);
             return true;
         }

@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 using System.Linq;
 
 /// <summary>
-/// Handles filter-related test steps for Fusion z-step generation.
+/// Handles filter-related test steps for Fusion steps JSON generation.
 /// Coordinates between variable retrieval blocks and D365 filter interaction blocks.
 /// </summary>
 internal static class FusionFilterHandler

@@ -6,7 +6,7 @@ using RSATMigrationFusion.Objects.BuildingBlocks.FusionBlocks;
 
 /// <summary>
 /// Handles reset filter steps by clicking the filter clear button.
-/// Produces a Fusion z-step JSON entry with selector-based click locator.
+/// Produces a Fusion steps JSON entry with selector-based click locator.
 /// </summary>
 internal static class FusionFilterResetHandler
 {

@@ -60,13 +60,13 @@ internal class FusionFrameOptionHandler
         var description = step.Description ?? string.Empty;
         // The clickable part of the checkbox is the control named with the _FrameOptionCheckBox
         // suffix.
-        var controlNameSuffix = (step.ControlName ?? string.Empty) + "_FrameOptionCheckBox";
+        var checkBoxControlName = (step.ControlName ?? string.Empty) + "_FrameOptionCheckBox";
         var title = GetTitle(step.ControlLabel, DefaultCheckboxTitle);
         // The value is "true" only when the description contains "Select" (case-sensitive); any
         // other wording sets "false".
         var value = description.Contains("Select") ? "true" : "false";
 
-        var locator = BuildLocator(controlNameSuffix, TagNameSpan, BrowserActionCheckbox, LocatorTypeAny);
+        var locator = BuildLocator(checkBoxControlName, TagNameSpan, BrowserActionCheckbox, LocatorTypeAny);
 
         var locatorJson = JsonConvert.SerializeObject(locator, Formatting.None);
         // Unlike the other handlers, this block is not recorded in DeveloperTraceRegistry.

@@ -54,7 +54,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
             }
             else if (!string.IsNullOrWhiteSpace(step.Description) && step.Description.Contains(DesiredRecordKeyword, StringComparison.OrdinalIgnoreCase))
             {
-                string Title = !string.IsNullOrWhiteSpace(step.ControlLabel)
+                string title = !string.IsNullOrWhiteSpace(step.ControlLabel)
                     ? string.Format(TitleFormat, step.ControlLabel)
                     : DefaultTitle;
 
@@ -78,11 +78,11 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                     BrowserAction = BrowserActionRowSelection
                 };
 
-                string rowSelectionXpathJson = JsonConvert.SerializeObject(locator);
+                string locatorJson = JsonConvert.SerializeObject(locator);
                 var d365SetRowSelectBlock = SetD365SelectRowBlock.Create(
                     flowchartId,
-                    Title,
-                    rowSelectionXpathJson,
+                    title,
+                    locatorJson,
                     assets,
                     rowValue);
                 DeveloperTraceRegistry.RecordFromStep(
@@ -130,11 +130,11 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                 BrowserAction = BrowserActionRowSelection
             };
 
-            string rowSelectionXpathJson = JsonConvert.SerializeObject(locator);
+            string locatorJson = JsonConvert.SerializeObject(locator);
             var d365SetRowSelectBlock = SetD365SelectRowBlock.Create(
                 flowId,
                 DefaultTitle,
-                rowSelectionXpathJson,
+                locatorJson,
                 assets,
                 value);
             DeveloperTraceRegistry.RecordFromStep(
@@ -210,10 +210,10 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
 
                     if (flowProp != null)
                     {
-                        var tokenisedText = assets.FlowProperties.FirstOrDefault(x => x.ParentFlowPropertyId == flowProp.Id && x.Type == FlowPropertyType.TokenizedText);
-                        if (tokenisedText != null)
+                        var tokenizedProp = assets.FlowProperties.FirstOrDefault(x => x.ParentFlowPropertyId == flowProp.Id && x.Type == FlowPropertyType.TokenizedText);
+                        if (tokenizedProp != null)
                         {
-                            var ltext = assets.LTextEntities.FirstOrDefault(x => x.Id == tokenisedText.ValueId);
+                            var ltext = assets.LTextEntities.FirstOrDefault(x => x.Id == tokenizedProp.ValueId);
                             if (ltext != null)
                                 ltext.Value = step.Value ?? "";
                         }
@@ -238,13 +238,13 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
         {
             // Remove the last SetD365Dropdown block if it exists
             var dropdownBlock = assets.BuildingBlocks.LastOrDefault(b => b.Type == BuildingBlockType.SetD365Dropdown);
-            var formattedLabel = step.PreviousStepControlName;
+            var comboBoxTitle = step.PreviousStepControlName;
             if (dropdownBlock != null)
             {
                 // The first header, dictionary and text properties of the block are removed,
                 // together with the text entities behind the last two, then whatever properties
                 // of the block are left (the other dictionary, the index and its tokenized text).
-                formattedLabel = dropdownBlock.Title; 
+                comboBoxTitle = dropdownBlock.Title; 
                 // Remove related FlowProperty and LTextEntity
                 var titleProp = assets.FlowProperties.FirstOrDefault(x => x.ParentBuildingBlockId == dropdownBlock.Id && x.Type == FlowPropertyType.Header);
                 var flowProp = assets.FlowProperties.FirstOrDefault(x => x.ParentBuildingBlockId == dropdownBlock.Id && x.Type == FlowPropertyType.Dictionary);
@@ -298,17 +298,16 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                 };
             }
 
-            string comboBoxXpathJson = JsonConvert.SerializeObject(locator);
+            string locatorJson = JsonConvert.SerializeObject(locator);
 
-            int.TryParse(step.Value, out int value);
             // The mode is derived from the raw value, so a null value is treated as "" and becomes
-            // "Index". The parsed integer from the line above is not used afterwards.
+            // "Index".
             var inputType = IdentifierType(step.Value ?? string.Empty);
             // Create the combo box building block
             Objects.BuildingBlocks.FusionBlocks.D365ComboBoxBuildingBlock.Create(
                 flowchartId,
-                formattedLabel ?? step.PreviousStepControlName,
-                comboBoxXpathJson,
+                comboBoxTitle ?? step.PreviousStepControlName,
+                locatorJson,
                 step.Value ?? "",
                 assets,
                 inputType);
@@ -356,10 +355,10 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                     x.Key == "Index");
                     if (flowProp != null)
                     {
-                        var tokenisedText = assets.FlowProperties.FirstOrDefault(x => x.ParentFlowPropertyId == flowProp.Id && x.Type == FlowPropertyType.TokenizedText);
-                        if (tokenisedText != null)
+                        var tokenizedProp = assets.FlowProperties.FirstOrDefault(x => x.ParentFlowPropertyId == flowProp.Id && x.Type == FlowPropertyType.TokenizedText);
+                        if (tokenizedProp != null)
                         {
-                            var ltext = assets.LTextEntities.FirstOrDefault(x => x.Id == tokenisedText.ValueId);
+                            var ltext = assets.LTextEntities.FirstOrDefault(x => x.Id == tokenizedProp.ValueId);
                             if (ltext != null)
                                 ltext.Value = AddIndexValueCombobox(ltext.Value, value);
                         }
@@ -396,7 +395,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
         /// </summary>
         private static string IdentifierType(string value)
         {
-            return int.TryParse(value, out int result) || value == string.Empty ? "Index" : "Text";
+            return int.TryParse(value, out _) || value == string.Empty ? "Index" : "Text";
         }
 
         /// <summary>
@@ -523,7 +522,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
 
             // The new property and the text entity share this id, which is how the dictionary
             // value is resolved later.
-            var valueText = Guid.NewGuid();
+            var valueId = Guid.NewGuid();
             assets.FlowProperties.Add(new FlowProperty
             {
                 ParentBuildingBlockId = blockId,
@@ -532,7 +531,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                 Key = DropdownKey,
                 Title = string.Empty,
                 SortOrder = "1",
-                ValueId = valueText,
+                ValueId = valueId,
                 LType = "LText",
                 Value = "LeapTest.Entities.LValues.LTextEntity",
                 ConnectedTo = string.Empty
@@ -540,7 +539,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
 
             assets.LTextEntities.Add(new LTextEntity
             {
-                Id = valueText,
+                Id = valueId,
                 Value = $"Options: {value}: {value} SelectedValue: {value}"
             });
         }

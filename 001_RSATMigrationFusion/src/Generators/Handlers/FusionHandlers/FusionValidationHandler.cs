@@ -28,7 +28,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
         private const string TagNameInput = "input";
         private const string TagNameSpan = "span";
         private const string TagNameDiv = "div";
-        private const int UnknownColumnIndex = -1;
+        private const int UnknownIndex = -1;
         private const string GridStrategy = "index";
         private const string DefaultTitle = "Validate";
         private const string TitleFormat = "Validate {0}";
@@ -69,7 +69,6 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
         {
             FusionLocator locator = CreateLocator(control, TagNameInput, LocatorType, BrowserActionValidate);
             ApplyExplicitGridContext(step, locator);
-            string valueFromVariable = string.Empty;
             BuildingBlock? getVariableBlock = null;
 
             if (step.ShouldGetValueFromVariableBlock)
@@ -267,7 +266,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
                 PrimaryKeyColumn = step.ControlLabel ?? string.Empty,
                 Strategy = GridStrategy,
                 RowIndex = GetGridRowIndex(step),
-                ColumnIndex = UnknownColumnIndex,
+                ColumnIndex = UnknownIndex,
                 ColumnName = step.ControlLabel ?? string.Empty,
                 IsMarkActiveRow = GetGridRowIndex(step) <= 0
             };
@@ -298,7 +297,7 @@ namespace RSATMigrationFusion.Generators.Handlers.FusionHandlers
 
             return step.UseInferredGridContext && step.InferredGridRowIndex > 0
                 ? step.InferredGridRowIndex
-                : UnknownColumnIndex;
+                : UnknownIndex;
         }
     }
 }

@@ -73,7 +73,7 @@ internal static class D365ComboBoxBuildingBlock
         });
     }
 
-    private static void AddDropdownSetValueBy(Guid blockId, Assets assets, string identiferType)
+    private static void AddDropdownSetValueBy(Guid blockId, Assets assets, string identifierType)
     {
         // Each text value gets a fresh Guid that links the FlowProperty (ValueId) to its
         // LTextEntity (Id); the two must be added as a pair.
@@ -96,7 +96,7 @@ internal static class D365ComboBoxBuildingBlock
         assets.LTextEntities.Add(new LTextEntity
         {
             Id = textValueId,
-            Value = identiferType
+            Value = identifierType
         });
     }
 

@@ -68,7 +68,7 @@ internal static class D365DropdownBuildingBlock
         });
     }
 
-    private static void AddDropdownSetValueBy(Guid blockId, Assets assets, string identiferType)
+    private static void AddDropdownSetValueBy(Guid blockId, Assets assets, string identifierType)
     {
         var textValueId = Guid.NewGuid();
 
@@ -89,7 +89,7 @@ internal static class D365DropdownBuildingBlock
         assets.LTextEntities.Add(new LTextEntity
         {
             Id = textValueId,
-            Value = identiferType
+            Value = identifierType
         });
     }
 

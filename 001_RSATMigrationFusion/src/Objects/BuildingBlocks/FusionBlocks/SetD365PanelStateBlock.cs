@@ -15,7 +15,7 @@ internal static class SetD365PanelStateBlock
     private const string HeaderKey = "Header";
     private const string HeaderTitle = "Set";
     private const string DictionaryKey = "SetPanelState";
-    private const string TextKey = "HeadlessRecorderLocator";
+    private const string LocatorKey = "HeadlessRecorderLocator";
     private const string EmptyString = "";
     private const string LSignalType = "LSignal";
     private const string LTextType = "LText";
@@ -108,7 +108,7 @@ internal static class SetD365PanelStateBlock
             ParentBuildingBlockId = block.Id,
             ParentFlowPropertyId = null,
             Type = FlowPropertyType.Text,
-            Key = TextKey,
+            Key = LocatorKey,
             Title = EmptyString,
             SortOrder = SortOrderOne,
             ValueId = textValueId,

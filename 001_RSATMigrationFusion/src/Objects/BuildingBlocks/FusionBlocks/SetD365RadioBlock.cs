@@ -14,7 +14,7 @@ internal static class SetD365RadioBlock
 {
     private const string HeaderKey = "Header";
     private const string DictionaryKey = "DynamicValuesDropdown";
-    private const string TextKey = "HeadlessRecorderLocator";
+    private const string LocatorKey = "HeadlessRecorderLocator";
     private const string EmptyString = "";
     private const string LSignalType = "LSignal";
     private const string LTextType = "LText";
@@ -68,7 +68,7 @@ internal static class SetD365RadioBlock
         });
     }
 
-    private static void AddDropdownSetValueBy(Guid blockId, Assets assets, string identiferType)
+    private static void AddDropdownSetValueBy(Guid blockId, Assets assets, string identifierType)
     {
         var textValueId = Guid.NewGuid();
 
@@ -89,7 +89,7 @@ internal static class SetD365RadioBlock
         assets.LTextEntities.Add(new LTextEntity
         {
             Id = textValueId,
-            Value = identiferType
+            Value = identifierType
         });
     }
 
@@ -177,7 +177,7 @@ internal static class SetD365RadioBlock
             ParentBuildingBlockId = block.Id,
             ParentFlowPropertyId = null,
             Type = FlowPropertyType.Text,
-            Key = TextKey,
+            Key = LocatorKey,
             Title = EmptyString,
             SortOrder = SortOrderZero,
             ValueId = textValueId,

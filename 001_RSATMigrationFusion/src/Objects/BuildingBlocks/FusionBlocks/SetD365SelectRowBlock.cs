@@ -18,7 +18,7 @@ internal static class SetD365SelectRowBlock
     private const string TypeTextBlockRowIndexKey = "RowIndex";
     private const string TokenizedTextKey = "TokenizedText";
     private const string DictionaryKey = "D365SelectRowTypeValuesDropdown";
-    private const string TextKey = "HeadlessRecorderLocator";
+    private const string LocatorKey = "HeadlessRecorderLocator";
     private const string EmptyString = "";
     private const string LSignalType = "LSignal";
     private const string LTextType = "LText";
@@ -60,13 +60,12 @@ internal static class SetD365SelectRowBlock
         AddTokenizedTextProperty(block, assets, rowIndexPropertyParent, rowIndexValue);
 
         // Dictionary property
-        string dictionaryValue = RowIndex;
         // The dictionary value is fixed to "Row index", which matches the filled rowIndex slot and
         // leaves the identifier slot empty.
-        AddDropdownProperty(block, assets, dictionaryValue);
+        AddDropdownProperty(block, assets, RowIndex);
 
         // Text property
-        AddTextProperty(block, assets, TextKey, locatorValue);
+        AddTextProperty(block, assets, LocatorKey, locatorValue);
 
         return block;
     }

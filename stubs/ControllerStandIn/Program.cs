@@ -1,5 +1,5 @@
 // Loopback stand-in for the Calvanix controller's import API. It answers exactly the calls that
-// 001_RSATMigrationFusion/src/Generators/Importer.cs makes, and nothing else:
+// RSATMigrationFusion/src/Generators/Importer.cs makes, and nothing else:
 //   PUT  /api/v4/hierarchy/create/folder/{teamId}/Folder?folder=...  -> 200 {"HierarchyItemId": ...} or 409
 //   GET  /api/v4/hierarchy/Folder                                   -> 200 [{"Id": ..., "Title": ...}, ...]
 //   POST /api/v4/import/{teamId}/{mode}/{folderId} (multipart "file") -> 200 with the zip's entry names

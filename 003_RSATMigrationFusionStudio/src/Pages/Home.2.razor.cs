@@ -69,7 +69,7 @@ public partial class Home
             return "active";
         }
 
-        if ((int)currentStage > (int)targetStage)
+        if (currentStage > targetStage)
         {
             return "complete";
         }
@@ -211,7 +211,7 @@ public partial class Home
     /// Flow names are compared ordinally, so names that differ only by case count as separate
     /// flows. An empty sequence yields the "(No flow)" label.
     /// </summary>
-    private string GroupFlowLabel(System.Collections.Generic.IEnumerable<DiagnosticItem> diagnostics)
+    private string GroupFlowLabel(IEnumerable<DiagnosticItem> diagnostics)
     {
         List<string> flowNames = diagnostics
             .Select(d => d.FlowName)
@@ -236,7 +236,7 @@ public partial class Home
     /// use the same rule.
     /// </summary>
     private static DiagnosticItem? GetFirstUnmigratedDiagnostic(IEnumerable<DiagnosticItem> diagnostics) =>
-        diagnostics.FirstOrDefault(RSATMigrationFusion.Studio.Services.MigrationWorkbenchService.IsUnmigratedDiagnostic);
+        diagnostics.FirstOrDefault(MigrationWorkbenchService.IsUnmigratedDiagnostic);
 
     /// <summary>
     /// A diagnostic counts as risky if it has risk details, or if its block is currently risky.

@@ -24,8 +24,7 @@ public sealed partial class MigrationWorkbenchService
 
         // The version is raised before validation, so a failed validation still moves it forward.
         // A value captured before this call no longer matches after the call.
-        var reviewLoadVersion = ReviewLoadVersion + 1;
-        ReviewLoadVersion = reviewLoadVersion;
+        ReviewLoadVersion++;
 
         ResetRunState();
         LastActionTitle = "Analyze RSAT Files";

@@ -251,11 +251,11 @@ public sealed partial class MigrationWorkbenchService
 
     private bool CanMoveSelectedBlockUp()
         => SelectedFlow is not null && SelectedBlock is not null && !IsFixedFlowOrderBlock(SelectedBlock) &&
-           GetMovableBlockIndex(SelectedFlow, SelectedBlock) > GetFirstMovableBlockIndex(SelectedFlow);
+           GetBlockIndex(SelectedFlow, SelectedBlock) > GetFirstMovableBlockIndex(SelectedFlow);
 
     private bool CanMoveSelectedBlockDown()
         => SelectedFlow is not null && SelectedBlock is not null && !IsFixedFlowOrderBlock(SelectedBlock) &&
-           GetMovableBlockIndex(SelectedFlow, SelectedBlock) < GetLastMovableBlockIndex(SelectedFlow);
+           GetBlockIndex(SelectedFlow, SelectedBlock) < GetLastMovableBlockIndex(SelectedFlow);
 }
 
 public sealed class AppliedBlockSummaryItem

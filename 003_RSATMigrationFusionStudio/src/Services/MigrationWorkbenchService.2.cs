@@ -89,16 +89,15 @@ public sealed partial class MigrationWorkbenchService
             .Select(CloneAssetItem)
             .ToList();
         var selectedFlowchartIds = selectedFlowcharts.Select(flow => flow.Id).ToHashSet();
-        var validSelectedFlowchartIds = selectedFlowcharts.Select(flow => flow.Id).ToHashSet();
 
-        var selectedResources = sourceAssets.BuildingBlocks
-            .Where(item => validSelectedFlowchartIds.Contains(item.FlowchartId))
+        var selectedBuildingBlocks = sourceAssets.BuildingBlocks
+            .Where(item => selectedFlowchartIds.Contains(item.FlowchartId))
             .Select(CloneAssetItem)
             .ToList();
-        var selectedResourceIds = selectedResources.Select(item => item.Id).ToHashSet();
+        var selectedBuildingBlockIds = selectedBuildingBlocks.Select(item => item.Id).ToHashSet();
 
         var selectedProperties = sourceAssets.FlowProperties
-            .Where(item => selectedResourceIds.Contains(item.ParentBuildingBlockId))
+            .Where(item => selectedBuildingBlockIds.Contains(item.ParentBuildingBlockId))
             .Select(CloneAssetItem)
             .ToList();
 
@@ -123,7 +122,7 @@ public sealed partial class MigrationWorkbenchService
             FlowTreeHierarchy = CreateChunkHierarchy(sourceAssets.FlowTreeHierarchy, selectedFlowcharts.Select(flow => flow.MetadataId).ToHashSet()),
             Flowcharts = selectedFlowcharts,
             Locators = new List<string>(sourceAssets.Locators),
-            BuildingBlocks = selectedResources,
+            BuildingBlocks = selectedBuildingBlocks,
             FlowProperties = selectedProperties,
             LTextEntities = sourceAssets.LTextEntities
                 .Where(item => selectedValueIds.Contains(item.Id))

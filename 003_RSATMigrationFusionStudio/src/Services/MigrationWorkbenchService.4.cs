@@ -261,13 +261,13 @@ public sealed partial class MigrationWorkbenchService
     {
         // A negative OriginalBlockIndex means it was not recorded, so BlockIndex is used instead.
         // Any index outside the current block list skips straight to the scan below.
-        var originalIndex = state.OriginalBlockIndex >= 0 ? state.OriginalBlockIndex : state.BlockIndex;
-        if (originalIndex >= 0 && originalIndex < targetFlow.Blocks.Count)
+        var preferredIndex = state.OriginalBlockIndex >= 0 ? state.OriginalBlockIndex : state.BlockIndex;
+        if (preferredIndex >= 0 && preferredIndex < targetFlow.Blocks.Count)
         {
-            var original = targetFlow.Blocks[originalIndex];
-            if (!usedBlockIds.Contains(original.BuildingBlockId) && IsSessionStateMatch(original, state))
+            var preferred = targetFlow.Blocks[preferredIndex];
+            if (!usedBlockIds.Contains(preferred.BuildingBlockId) && IsSessionStateMatch(preferred, state))
             {
-                return original;
+                return preferred;
             }
         }
 
@@ -359,7 +359,7 @@ public sealed partial class MigrationWorkbenchService
     /// </summary>
     private MigrationPreferenceDocument BuildPreferenceDocument()
     {
-        var selectedBlock = SelectedBlock != null && IsLoginBlock(SelectedBlock)
+        var loginBlock = SelectedBlock != null && IsLoginBlock(SelectedBlock)
             ? SelectedBlock
             : Result?.Summary?.Flows?
                 .SelectMany(flow => flow.Blocks)
@@ -376,9 +376,9 @@ public sealed partial class MigrationWorkbenchService
             TargetFolder = Request.TargetFolder,
             NoLocal = Request.NoLocal,
             ImportToControllerEnabled = ImportToControllerEnabled,
-            PreferredLoginUrl = selectedBlock?.UrlValue ?? Request.D365Url,
-            PreferredLoginBrowser = selectedBlock?.BrowserValue ?? string.Empty,
-            PreferredLoginUsername = selectedBlock?.UsernameValue ?? string.Empty
+            PreferredLoginUrl = loginBlock?.UrlValue ?? Request.D365Url,
+            PreferredLoginBrowser = loginBlock?.BrowserValue ?? string.Empty,
+            PreferredLoginUsername = loginBlock?.UsernameValue ?? string.Empty
         };
     }
 

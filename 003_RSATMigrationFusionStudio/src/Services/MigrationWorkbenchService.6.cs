@@ -382,7 +382,7 @@ public sealed partial class MigrationWorkbenchService
         return flow.Blocks.Count - 1;
     }
 
-    private static int GetMovableBlockIndex(FlowReviewItem flow, BlockReviewItem block)
+    private static int GetBlockIndex(FlowReviewItem flow, BlockReviewItem block)
     {
         return flow.Blocks.FindIndex(candidate => candidate.BuildingBlockId == block.BuildingBlockId);
     }
@@ -399,7 +399,7 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        var currentIndex = GetMovableBlockIndex(SelectedFlow, SelectedBlock);
+        var currentIndex = GetBlockIndex(SelectedFlow, SelectedBlock);
         if (currentIndex < 0)
         {
             return;
@@ -453,8 +453,8 @@ public sealed partial class MigrationWorkbenchService
             return false;
         }
 
-        var currentIndex = GetMovableBlockIndex(SelectedFlow, SelectedBlock);
-        var targetIndex = GetMovableBlockIndex(SelectedFlow, targetBlock);
+        var currentIndex = GetBlockIndex(SelectedFlow, SelectedBlock);
+        var targetIndex = GetBlockIndex(SelectedFlow, targetBlock);
         if (currentIndex < 0 || targetIndex < 0)
         {
             return false;
@@ -486,8 +486,8 @@ public sealed partial class MigrationWorkbenchService
             return;
         }
 
-        var currentIndex = GetMovableBlockIndex(SelectedFlow, SelectedBlock);
-        var targetIndex = GetMovableBlockIndex(SelectedFlow, targetBlock);
+        var currentIndex = GetBlockIndex(SelectedFlow, SelectedBlock);
+        var targetIndex = GetBlockIndex(SelectedFlow, targetBlock);
         if (currentIndex < 0 || targetIndex < 0)
         {
             return;

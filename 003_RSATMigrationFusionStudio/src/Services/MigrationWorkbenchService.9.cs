@@ -33,7 +33,7 @@ public sealed partial class MigrationWorkbenchService
             // The "allFlows" scope is compared case-insensitively. Any other value limits
             // candidates to the selected flow.
             IEnumerable<BlockReviewItem> candidates = string.Equals(BulkEditScope, "allFlows", StringComparison.OrdinalIgnoreCase)
-                ? Result?.Summary?.Flows?.SelectMany((FlowReviewItem flow) => flow.Blocks) ?? Enumerable.Empty<BlockReviewItem>()
+                ? Result?.Summary?.Flows?.SelectMany(flow => flow.Blocks) ?? Enumerable.Empty<BlockReviewItem>()
                 : SelectedFlow.Blocks;
             blocksToApply = candidates.Where(HasPendingChanges).ToList();
         }
@@ -42,7 +42,7 @@ public sealed partial class MigrationWorkbenchService
         // applied, taken from every flow whatever the selected block or bulk edit scope.
         if (deletionsOnly)
         {
-            IEnumerable<BlockReviewItem> allBlocks = Result?.Summary?.Flows?.SelectMany((FlowReviewItem flow) => flow.Blocks) ?? Enumerable.Empty<BlockReviewItem>();
+            IEnumerable<BlockReviewItem> allBlocks = Result?.Summary?.Flows?.SelectMany(flow => flow.Blocks) ?? Enumerable.Empty<BlockReviewItem>();
             blocksToApply = allBlocks.Where(IsPendingDeletion).ToList();
         }
 
@@ -51,10 +51,10 @@ public sealed partial class MigrationWorkbenchService
         // picked by both paths is applied once.
         if (applyLoginCredentialsToAll)
         {
-            IEnumerable<BlockReviewItem> pendingBlocks = Result?.Summary?.Flows?.SelectMany((FlowReviewItem flow) => flow.Blocks).Where(HasPendingChanges) ?? Enumerable.Empty<BlockReviewItem>();
+            IEnumerable<BlockReviewItem> pendingBlocks = Result?.Summary?.Flows?.SelectMany(flow => flow.Blocks).Where(HasPendingChanges) ?? Enumerable.Empty<BlockReviewItem>();
             blocksToApply = blocksToApply.Concat(pendingBlocks)
-                .GroupBy((BlockReviewItem b) => b.BuildingBlockId)
-                .Select((IGrouping<Guid, BlockReviewItem> g) => g.First())
+                .GroupBy(b => b.BuildingBlockId)
+                .Select(g => g.First())
                 .ToList();
         }
 
@@ -128,7 +128,7 @@ public sealed partial class MigrationWorkbenchService
             StatusMessage = "Review updated";
             ShowApplySummary = true;
             int loginBlockCount = blocksToApply.Count(IsLoginBlock);
-            int deletedBlockCount = blocksToApply.Count((BlockReviewItem block) => block.IsDeleted);
+            int deletedBlockCount = blocksToApply.Count(block => block.IsDeleted);
             UserGuidanceMessage = deletionsOnly
                 ? (deletedBlockCount == 1 ? "1 block was marked for deletion in the reviewed package. Export the package to persist that removal before importing." : $"{deletedBlockCount} blocks were marked for deletion in the reviewed package. Export the package to persist those removals before importing.")
                 : (applyLoginCredentialsToAll && loginBlockCount > 0)

@@ -27,11 +27,9 @@ public sealed partial class MigrationWorkbenchService
 
         // Falls back to the first non-Start block, then to any block, so the view still moves to
         // the flow when no matching step is found. The selection is null only for an empty flow.
-        var block = FindDependencyBlock(flow, dependency, preferProducer: true)
+        SelectedBlock = FindDependencyBlock(flow, dependency, preferProducer: true)
                  ?? flow.Blocks.FirstOrDefault(b => !string.Equals(b.Type, "Start", StringComparison.OrdinalIgnoreCase))
                  ?? flow.Blocks.FirstOrDefault();
-
-        SelectedBlock = block;
         SelectedSuppressedStep = flow.SuppressedSteps.FirstOrDefault();
         // Stored for the view to read once through ConsumePendingScrollBlockDomId.
         _pendingScrollBlockDomId = SelectedBlock?.DomId;
@@ -53,11 +51,9 @@ public sealed partial class MigrationWorkbenchService
 
         SelectedFlow = flow;
 
-        var block = FindDependencyBlock(flow, dependency, preferProducer: false)
+        SelectedBlock = FindDependencyBlock(flow, dependency, preferProducer: false)
                  ?? flow.Blocks.FirstOrDefault(b => !string.Equals(b.Type, "Start", StringComparison.OrdinalIgnoreCase))
                  ?? flow.Blocks.FirstOrDefault();
-
-        SelectedBlock = block;
         SelectedSuppressedStep = flow.SuppressedSteps.FirstOrDefault();
         _pendingScrollBlockDomId = SelectedBlock?.DomId;
         NotifyStateChanged();
@@ -250,7 +246,7 @@ public sealed partial class MigrationWorkbenchService
     {
         // Stores the selected block's position within its flow, or -1 when nothing is selected or
         // the block is not found.
-        var flowIndex = SelectedFlow is null || SelectedBlock is null
+        var selectedBlockIndex = SelectedFlow is null || SelectedBlock is null
             ? -1
             : SelectedFlow.Blocks.FindIndex(block => block.BuildingBlockId == SelectedBlock.BuildingBlockId);
 
@@ -272,7 +268,7 @@ public sealed partial class MigrationWorkbenchService
                 : new ReviewSessionBlockSelection
                 {
                     FlowName = SelectedFlow?.Name ?? string.Empty,
-                    BlockIndex = flowIndex,
+                    BlockIndex = selectedBlockIndex,
                     BlockType = SelectedBlock.Type,
                     SourceCommand = SelectedBlock.SourceStep?.CommandName ?? string.Empty,
                     SourceControlName = SelectedBlock.SourceStep?.ControlName ?? string.Empty
